@@ -1,0 +1,10 @@
+namespace AlreLix.PCPOS.Sadad.Core
+{
+    internal class BerTlv
+    {
+        public BerTlv()
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
+{
+    public class synchronousClient
+    {
+        private static Socket sender;
+        private static ManualResetEvent connectDone =
+            new ManualResetEvent(false);
+        private static ManualResetEvent sendDone =
+            new ManualResetEvent(false);
+        private static ManualResetEvent receiveDone =
+            new ManualResetEvent(false);
+        private static string response = String.Empty;
+        private static Socket client;
+
+        public static void StartClient(string remotIP, int port, int receviceTimeout = 0, int sendTimeOut = 0)
+        {
+
+            sender = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            sender.ReceiveTimeout = receviceTimeout;
+            sender.SendTimeout = sendTimeOut;
+            sender.Connect(remotIP, port);
+
+        }
+
+        public static void SendClient(byte[] buffer)
+        {
+            sender.Send(buffer);
+        }
+
+
+        public static int GetClient(byte[] buffer)
+        {
+           return  sender.Receive(buffer);
+        }
+
+        public static int ShutDown()
+        {
+            sender.Disconnect(false);
+            return 0;
+        }
+    }
+
+}
