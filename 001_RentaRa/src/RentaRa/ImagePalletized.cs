@@ -1461,7 +1461,7 @@ namespace RentaRa
             imagBytes imageBytes = ImageRegisterGeneratorBytes(imageType, indexImage, pathImage, assignPlu, displaySize);
 
             folderPath = Path.GetDirectoryName(pathImage);
-            if (folderPath.EndsWith("\\") == false) { folderPath = folderPath + "\\"; }
+            if (folderPath.EndsWith("\\") == false) { folderPath = folderPath + Path.DirectorySeparatorChar; }
             fileName = Path.GetFileName(pathImage);
 
             if (imageBytes.len > 0)
@@ -1477,7 +1477,7 @@ namespace RentaRa
 
                 if (Convert.ToInt32(arrayResult[1].Substring(0, arrayResult[1].Length - 1)) == 0)
                 {
-                    pathImage_Processed = folderPath + "Image_Processed\\";
+                    pathImage_Processed = folderPath + "Image_Processed" + Path.DirectorySeparatorChar;
                     if (Directory.Exists(pathImage_Processed) == false)
                     {
                         Directory.CreateDirectory(pathImage_Processed);
@@ -1488,7 +1488,7 @@ namespace RentaRa
                 }
                 else if (Convert.ToInt32(arrayResult[1].Substring(0, arrayResult[1].Length - 1)) == -1)
                 {
-                    pathImage_ErrorCom = folderPath + "Image_ErrorCom_" + scaleInfo.IpAddress + "\\";
+                    pathImage_ErrorCom = folderPath + "Image_ErrorCom_" + scaleInfo.IpAddress + Path.DirectorySeparatorChar;
                     if (Directory.Exists(pathImage_ErrorCom) == false)
                     {
                         Directory.CreateDirectory(pathImage_ErrorCom);
@@ -1504,7 +1504,7 @@ namespace RentaRa
             }
             else
             {
-                pathImage_ErrorCom = folderPath + "Image_FormatError\\";
+                pathImage_ErrorCom = folderPath + "Image_FormatError" + Path.DirectorySeparatorChar;
                 if (Directory.Exists(pathImage_ErrorCom) == false)
                 {
                     Directory.CreateDirectory(pathImage_ErrorCom);
@@ -1540,7 +1540,7 @@ namespace RentaRa
                 imagBytes imageBytes = ImageRegisterGeneratorBytes(imageType, indexImage, pathImage, assignPlu, displaySize);
 
                 folderPath = Path.GetDirectoryName(pathImage);
-                if (folderPath.EndsWith("\\") == false) { folderPath = folderPath + "\\"; }
+                if (folderPath.EndsWith("\\") == false) { folderPath = folderPath + Path.DirectorySeparatorChar; }
                 fileName = Path.GetFileName(pathImage);
 
                 if (imageBytes.len > 0)
@@ -1556,7 +1556,7 @@ namespace RentaRa
 
                     if (Convert.ToInt32(arrayResult[1].Substring(0, arrayResult[1].Length - 1)) == 0)
                     {
-                        pathImage_Processed = folderPath + "Image_Processed\\";
+                        pathImage_Processed = folderPath + "Image_Processed" + Path.DirectorySeparatorChar;
                         if (Directory.Exists(pathImage_Processed) == false)
                         {
                             Directory.CreateDirectory(pathImage_Processed);
@@ -1571,7 +1571,7 @@ namespace RentaRa
                         {
                             if (arrayResult[2].Contains(scaleInfo[i].IpAddress))
                             {
-                                pathImage_ErrorCom = folderPath + "Image_ErrorCom_" + scaleInfo[i].IpAddress + "\\";
+                                pathImage_ErrorCom = folderPath + "Image_ErrorCom_" + scaleInfo[i].IpAddress + Path.DirectorySeparatorChar;
                                 if (Directory.Exists(pathImage_ErrorCom) == false)
                                 {
                                     Directory.CreateDirectory(pathImage_ErrorCom);
@@ -1580,7 +1580,7 @@ namespace RentaRa
                             }
                             else
                             {
-                                pathImage_Processed = folderPath + "Image_Processed\\";
+                                pathImage_Processed = folderPath + "Image_Processed" + Path.DirectorySeparatorChar;
                                 if (Directory.Exists(pathImage_Processed) == false)
                                 {
                                     Directory.CreateDirectory(pathImage_Processed);
@@ -1598,7 +1598,7 @@ namespace RentaRa
                 }
                 else
                 {
-                    pathImage_ErrorCom = folderPath + "Image_FormatError\\";
+                    pathImage_ErrorCom = folderPath + "Image_FormatError" + Path.DirectorySeparatorChar;
                     if (Directory.Exists(pathImage_ErrorCom) == false)
                     {
                         Directory.CreateDirectory(pathImage_ErrorCom);
@@ -1669,7 +1669,7 @@ namespace RentaRa
 
                 if (imageFolder.EndsWith("\\") == false)
                 {
-                    imageFolder = imageFolder + "\\";
+                    imageFolder = imageFolder + Path.DirectorySeparatorChar;
                 }
 
                 for (int k = 0; k < files.Length; k++)
@@ -1679,7 +1679,7 @@ namespace RentaRa
                         nPos = files[k].Name.IndexOf('.');
                         if (nPos < 1)
                         {
-                            fileName = imageFolder + "Image_FormatError\\";
+                            fileName = imageFolder + "Image_FormatError" + Path.DirectorySeparatorChar;
                             if (Directory.Exists(fileName) == false)
                             {
                                 Directory.CreateDirectory(fileName);
@@ -1691,7 +1691,7 @@ namespace RentaRa
                         int nIndex = Convert.ToInt32(files[k].Name.Substring(0, nPos));
                         if (nIndex < 1)
                         {
-                            fileName = imageFolder + "Image_FormatError\\";
+                            fileName = imageFolder + "Image_FormatError" + Path.DirectorySeparatorChar;
                             if (Directory.Exists(fileName) == false)
                             {
                                 Directory.CreateDirectory(fileName);
@@ -1739,7 +1739,7 @@ namespace RentaRa
                         }
                         else
                         {
-                            fileName = imageFolder + "Image_FormatError\\";
+                            fileName = imageFolder + "Image_FormatError" + Path.DirectorySeparatorChar;
                             if (Directory.Exists(fileName) == false)
                             {
                                 Directory.CreateDirectory(fileName);
@@ -1750,7 +1750,7 @@ namespace RentaRa
                     }
                     else
                     {
-                        fileName = imageFolder + "Image_FormatError\\";
+                        fileName = imageFolder + "Image_FormatError" + Path.DirectorySeparatorChar;
                         if (Directory.Exists(fileName) == false)
                         {
                             Directory.CreateDirectory(fileName);
@@ -1786,7 +1786,7 @@ namespace RentaRa
 
                 if (Convert.ToInt32(arrayResult[1].Substring(0, arrayResult[1].Length - 1)) == 0)
                 {
-                    pathImage_Processed = imageFolder + "Image_Processed\\";
+                    pathImage_Processed = imageFolder + "Image_Processed" + Path.DirectorySeparatorChar;
                     if (Directory.Exists(pathImage_Processed) == false)
                     {
                         Directory.CreateDirectory(pathImage_Processed);
@@ -1801,8 +1801,8 @@ namespace RentaRa
                 }
                 else if (Convert.ToInt32(arrayResult[1].Substring(0, arrayResult[1].Length - 1)) == -1)
                 {
-                    pathImage_ErrorCom = imageFolder + "Image_ErrorCom_" + scaleInfo.IpAddress + "\\";
-                    pathImage_Processed = imageFolder + "Image_Processed\\";
+                    pathImage_ErrorCom = imageFolder + "Image_ErrorCom_" + scaleInfo.IpAddress + Path.DirectorySeparatorChar;
+                    pathImage_Processed = imageFolder + "Image_Processed" + Path.DirectorySeparatorChar;
                     if (Directory.Exists(pathImage_Processed) == false)
                     {
                         Directory.CreateDirectory(pathImage_Processed);
@@ -1894,7 +1894,7 @@ namespace RentaRa
 
                 if (imageFolder.EndsWith("\\") == false)
                 {
-                    imageFolder = imageFolder + "\\";
+                    imageFolder = imageFolder + Path.DirectorySeparatorChar;
                 }
 
                 for (int k = 0; k < files.Length; k++)
@@ -1904,7 +1904,7 @@ namespace RentaRa
                         nPos = files[k].Name.IndexOf('.');
                         if (nPos < 1)
                         {
-                            pathImage_ErrorCom = imageFolder + "Image_FormatError\\";
+                            pathImage_ErrorCom = imageFolder + "Image_FormatError" + Path.DirectorySeparatorChar;
                             if (Directory.Exists(pathImage_ErrorCom) == false)
                             {
                                 Directory.CreateDirectory(pathImage_ErrorCom);
@@ -1916,7 +1916,7 @@ namespace RentaRa
                         int nIndex = Convert.ToInt32(files[k].Name.Substring(0, nPos));
                         if (nIndex < 1)
                         {
-                            pathImage_ErrorCom = imageFolder + "Image_FormatError\\";
+                            pathImage_ErrorCom = imageFolder + "Image_FormatError" + Path.DirectorySeparatorChar;
                             if (Directory.Exists(pathImage_ErrorCom) == false)
                             {
                                 Directory.CreateDirectory(pathImage_ErrorCom);
@@ -1964,7 +1964,7 @@ namespace RentaRa
                         }
                         else
                         {
-                            pathImage_ErrorCom = imageFolder + "Image_FormatError\\";
+                            pathImage_ErrorCom = imageFolder + "Image_FormatError" + Path.DirectorySeparatorChar;
                             if (Directory.Exists(pathImage_ErrorCom) == false)
                             {
                                 Directory.CreateDirectory(pathImage_ErrorCom);
@@ -1975,7 +1975,7 @@ namespace RentaRa
                     }
                     else
                     {
-                        pathImage_ErrorCom = imageFolder + "Image_FormatError\\";
+                        pathImage_ErrorCom = imageFolder + "Image_FormatError" + Path.DirectorySeparatorChar;
                         if (Directory.Exists(pathImage_ErrorCom) == false)
                         {
                             Directory.CreateDirectory(pathImage_ErrorCom);
@@ -2011,7 +2011,7 @@ namespace RentaRa
 
                 if (Convert.ToInt32(arrayResult[1].Substring(0, arrayResult[1].Length - 1)) == 0)
                 {
-                    pathImage_Processed = imageFolder + "Image_Processed\\";
+                    pathImage_Processed = imageFolder + "Image_Processed" + Path.DirectorySeparatorChar;
                     if (Directory.Exists(pathImage_Processed) == false)
                     {
                         Directory.CreateDirectory(pathImage_Processed);
@@ -2026,7 +2026,7 @@ namespace RentaRa
                 }
                 else if (Convert.ToInt32(arrayResult[1].Substring(0, arrayResult[1].Length - 1)) == -1)
                 {
-                    pathImage_Processed = imageFolder + "Image_Processed\\";
+                    pathImage_Processed = imageFolder + "Image_Processed" + Path.DirectorySeparatorChar;
                     if (Directory.Exists(pathImage_Processed) == false)
                     {
                         Directory.CreateDirectory(pathImage_Processed);
@@ -2035,7 +2035,7 @@ namespace RentaRa
                     string[] serialError = arrayResult[3].Split('#'); //last address
                     for (int i = 0; i < scalesNumber; i++)
                     {
-                        pathImage_ErrorCom = imageFolder + "Image_ErrorCom_" + scaleInfo[i].IpAddress + "\\";
+                        pathImage_ErrorCom = imageFolder + "Image_ErrorCom_" + scaleInfo[i].IpAddress + Path.DirectorySeparatorChar;
                         if (Directory.Exists(pathImage_ErrorCom) == false)
                         {
                             Directory.CreateDirectory(pathImage_ErrorCom);
