@@ -12,14 +12,13 @@ namespace LN
         {
             int ancho = bmp.Width;
             int alto = bmp.Height;
-            Bitmap bmp32 = bmp.PixelFormat == PixelFormat.Format32bppArgb ? bmp : bmp.Clone(new Rectangle(0, 0, ancho, alto), PixelFormat.Format32bppArgb);
-            BitmapData datosOrigen = bmp32.LockBits(new Rectangle(0, 0, ancho, alto), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+            BitmapData datosOrigen = bmp.LockBits(new Rectangle(0, 0, ancho, alto), ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
             int[] pixeles = new int[ancho * alto];
             for (int y = 0; y < alto; y++)
             {
                 Marshal.Copy(IntPtr.Add(datosOrigen.Scan0, y * datosOrigen.Stride), pixeles, y * ancho, ancho);
             }
-            bmp32.UnlockBits(datosOrigen);
+            bmp.UnlockBits(datosOrigen);
 
             Bitmap resultado = new Bitmap(ancho, alto, PixelFormat.Format1bppIndexed);
             BitmapData datos = resultado.LockBits(new Rectangle(0, 0, ancho, alto), ImageLockMode.WriteOnly, PixelFormat.Format1bppIndexed);
