@@ -11,6 +11,7 @@ namespace StandIns
             switch (what)
             {
                 // each stand-in adds its line here
+                case "newsaman": return Banks.NewSaman.NewSamanTerminal.Run(args);
 
                 default:
                     Console.Error.WriteLine("usage: StandIns <what> [arguments]; see README, section Stand-ins");

@@ -12,24 +12,8 @@ using AlreLix.PCPOS.NewSaman.SSP1126.PcPos.Infrastructure;
 
 namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
 {
-    internal abstract class PcPos
+    internal abstract partial class PcPos
     {
-        internal bool DataReceived;
-        private ResponseLanguage _language;
-        #region Property List
-
-        internal AsyncType AsyncType { get; set; }
-        internal PosResult SSPPosResult;
-        internal TransactionType SSPTransactionType;
-        internal MultiPurchaseID SSPpurchaseType;
-        internal BaseChannel Channel { get; set; }
-        internal HypercomPackager Pack { get; set; }
-
-        internal MsgState SSPMsgState { get; set; }
-        private AsyncType _asyncType;
-
-        private Dictionary<int, string> ShebaRepository;
-        #endregion
 
 
         internal PosResult PcStarterPurchase_QR(string mainAmount, string amounts, string additionalData,
@@ -168,7 +152,7 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
             #endregion
         }
 
-        internal PosResult PosResultReceived(PcPosMsg posMsg, bool convert)
+        internal PosResult PosResultReceived(PcPosMsg posMsg, bool sendSepAck = true)
         {
             try
             {
@@ -176,7 +160,7 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
 
                 if (Pack != null)
                 {
-                    if (convert)
+                    if (sendSepAck)
                         SSPPosResult = Pack.ConvertValidatedPosResult(posMsg, _language);
 
                     if (SSPPosResultReceived != null)
@@ -186,7 +170,7 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
                     {
                         ev.addMessage($"result is : {SSPPosResult.ToString()}"); logListener.log(ev, "10000");
                     }
-                    if (convert == false)
+                    if (sendSepAck == false)
                     {
                         ev.addMessage($"SSPRaiseError : {SSPPosResult.ToString()}"); logListener.log(ev, "10000");
                     }
@@ -457,8 +441,6 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
             }
             return null;
         }
-        internal SimpleLogListener2 logListener;
-        LogEvent ev;
         #endregion
 
     }

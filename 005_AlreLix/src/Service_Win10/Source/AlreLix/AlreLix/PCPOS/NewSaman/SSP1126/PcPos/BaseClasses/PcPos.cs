@@ -356,7 +356,7 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
             }
         }
 
-        private void DoSyncOperation(bool closeConnection, bool MultiStepTransaction = false)
+        private void DoSyncOperation(bool waitForConnClose, bool MultiStepTransaction = false)
         {
             AckNakTimer.SetTimer(1000);
             if (AsyncType == AsyncType.Sync)
@@ -385,7 +385,7 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
                     receiveData = PcPosMsgResult;
                 }
                 SSPPosResult = Pack.ConvertValidatedPosResult(receiveData, _language);
-                if (closeConnection && !(MultiStepTransaction))
+                if (waitForConnClose && !(MultiStepTransaction))
                 {
                     EndOfTransaction();
                 }
@@ -462,7 +462,7 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
             if (!string.IsNullOrEmpty(Common.ValidatePaymentId(billIds, paymentIds)))
             {
                 string billType = Common.GetBillType(billIds);
-                decimal amount = Common.GetBillAmount(paymentIds);
+                string amount = Common.GetBillAmount(paymentIds);
                 Result.BillAmount = amount;
                 Result.BillType = billType;
 
