@@ -12,6 +12,7 @@ namespace StandIns
             {
                 // each stand-in adds its line here
                 case "dalbebex-scale": return DalbebexScaleStandIn.Run(args);
+                case "newsaman": return Banks.NewSaman.NewSamanTerminal.Run(args);
 
                 default:
                     Console.Error.WriteLine("usage: StandIns <what> [arguments]; see README, section Stand-ins");
