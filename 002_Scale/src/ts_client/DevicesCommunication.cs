@@ -1,4 +1,4 @@
-using SimpleLogger;
+using static ts_client.SimpleLogger;
 using System;
 using System.Collections.Generic;
 
@@ -58,7 +58,7 @@ namespace ts_client
             }
         }
 
-        public static Dictionary<String, String> EjecutarComando(String comando, String parameters, bool leerRespuesta)
+        public static Dictionary<String, String> EjecutarComando(String comando, String parameters, bool leerRespuesta = false, bool _throwException = false)
         {
             Dictionary<String, String> result_hash = new Dictionary<String, String>();
             String response = "";
@@ -79,6 +79,7 @@ namespace ts_client
             if (result != SUCCESS && result != FAILED)
             {
                 Logger.Error(ExceptionsScale.getErrorMessage(1007));
+                if (_throwException) throw new Exception(ExceptionsScale.getErrorMessage(1007));
                 return null;
             }
             else if (result == SUCCESS && !leerRespuesta && !response.Contains("FAIL"))

@@ -1,4 +1,4 @@
-using SimpleLogger;
+using static ts_client.SimpleLogger;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

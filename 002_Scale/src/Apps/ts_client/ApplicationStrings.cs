@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
-using SimpleLogger;
+using static ts_client.SimpleLogger;
 
 namespace ts_client {
     /// <summary>

@@ -9,8 +9,8 @@ namespace ts_client
     using System.Management;
     using System.Runtime.CompilerServices;
     using System.Windows.Forms;
-    using ts_client.Structures_Daemon;
-    using ts_client.Structures_Printing;
+    using global::ts_client.Structures_Daemon;
+    using global::ts_client.Structures_Printing;
 
     public class cTicketPrinter
     {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 
 using Microsoft.Win32;
-using SimpleLogger;
+using static ts_client.SimpleLogger;
 
 using ts_client.Structures_Printing;
 

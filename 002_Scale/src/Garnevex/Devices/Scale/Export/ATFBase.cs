@@ -827,7 +827,7 @@ namespace ts_client
 
         private void CopyATFtoRescuePartition()
         {
-            if (!ExtendedProperties.IsScale)
+            if (!ts_client.IsScale)
                 return;
             try
             {
@@ -993,7 +993,7 @@ namespace ts_client
                 return currentIDSata;
 
             string SATA = "0";
-            if (!ExtendedProperties.IsScale)
+            if (!ts_client.IsScale)
                 return "1";
 
             string driveNo = "";
@@ -1089,7 +1089,7 @@ namespace ts_client
 
         protected bool recoveryATFFromRescuePartition()
         {
-            if (!ExtendedProperties.IsScale)
+            if (!ts_client.IsScale)
                 return false;
 
             bool isRecovered = false;
