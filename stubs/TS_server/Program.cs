@@ -78,7 +78,7 @@ namespace TS_server
         }
 
         static string F(double value, string format = "0.000") => value.ToString(format, CultureInfo.InvariantCulture);
-        static double D(string value) => double.Parse(value, CultureInfo.InvariantCulture);
+        static double D(string value) => double.Parse(value.Replace(',', '.'), CultureInfo.InvariantCulture);
         static int B(bool value) => value ? 1 : 0;
         static bool Stable => (DateTime.Now - lastChange).TotalMilliseconds >= 300;
         static double Net => Math.Round((gross - zeroOffset - tare) / Division) * Division;
@@ -112,7 +112,7 @@ namespace TS_server
                 case "updateDisplayMode": displayMode = p[0]; return "OK";
                 case "startAdjustment": adjusting = true; return "OK";
                 case "exitAdjustment": adjusting = false; return "OK";
-                case "resetScale": zeroOffset = gross; tare = price = 0; presetTareInd = fixedTareInd = fixedProductInd = 0; productType = "W"; displayParameters = ""; displayMode = "GU"; return "OK";
+                case "resetScale": zeroOffset = gross; tare = price = 0; adjusting = false; presetTareInd = fixedTareInd = fixedProductInd = 0; productType = "W"; displayParameters = ""; displayMode = "GU"; return "OK";
                 case "zero":
                     if (tare != 0) return "FAIL 112";
                     if (Math.Abs(gross - zeroOffset) > ZeroRange) return "FAIL 111";

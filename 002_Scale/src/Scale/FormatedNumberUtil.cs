@@ -110,7 +110,7 @@ namespace ts_client
 				if (digitsAfterDecimal > 0)
 				{
 					auxDecimals = auxDecimals.PadLeft(digitsAfterDecimal, '0');
-    				value = String.Format("{0:0" + decimalSign.ToString() + auxDecimals + "}",dValue);
+    				value = dValue.ToString("0." + auxDecimals, System.Globalization.CultureInfo.InvariantCulture).Replace('.', decimalSign);
 				}
 				else
 				{

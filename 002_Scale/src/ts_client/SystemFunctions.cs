@@ -14,8 +14,6 @@ namespace ts_client
     /// </summary>
     internal static class SystemFunctions
     {
-        private static readonly string[] sepParametros = { "<,>" };
-
         // propiedad de la configuracion de impresora - clave en el XML del test de ajuste
         private static readonly string[,] clavesXML = { { "PaperType", "tipopapel" }, { "AdvanceMode", "modoavance" }, { "Contrast", "contraste" },
             { "DistanceFromExit", "distanciasalida" }, { "DistanceBeforePrint", "distanciaantesimprimir" }, { "PotValue", "potenciometro" },
@@ -40,7 +38,8 @@ namespace ts_client
         internal static Dictionary<string, string> ParametersStringToParametersDictionary(string parameters)
         {
             Dictionary<string, string> result = new Dictionary<string, string>();
-            foreach (string parameter in (parameters ?? "").Split(sepParametros, StringSplitOptions.RemoveEmptyEntries))
+            // formato "Weight:1.850,Price:2.35" (cInfoSale.Product.DisplayParametersString); getParametersUpdateData separa con "<,>"
+            foreach (string parameter in (parameters ?? "").Replace("<,>", ",").Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] keyValue = parameter.Split(new char[] { ':' }, 2);
                 result[keyValue[0].Trim()] = keyValue.Length > 1 ? keyValue[1] : "";
@@ -55,7 +54,7 @@ namespace ts_client
             {
                 result.Add(parameter.Key + ":" + parameter.Value);
             }
-            return string.Join(sepParametros[0], result.ToArray());
+            return string.Join(",", result.ToArray());
         }
 
         internal static void GetHeaderWBMP(string file, out int width, out int height, out int headerLength)
