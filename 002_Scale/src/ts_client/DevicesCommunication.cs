@@ -79,7 +79,10 @@ namespace ts_client
             if (result != SUCCESS && result != FAILED)
             {
                 Logger.Error(ExceptionsScale.getErrorMessage(1007));
-                if (_throwException) throw new Exception(ExceptionsScale.getErrorMessage(1007));
+                if (_throwException)
+                {
+                    throw new Exception(ExceptionsScale.getErrorMessage(1007));
+                }
                 return null;
             }
             else if (result == SUCCESS && !leerRespuesta && !response.Contains("FAIL"))
