@@ -1,4 +1,3 @@
-using MM_POS_Classlib2_2;
 
 namespace PcPosClassLibrary
 {

@@ -4,11 +4,9 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Net.Sockets;
 using System.Threading;
-using Message;
 using System.IO;
 using System.IO.Ports;
 using System.Collections;
-using Paliz.Sdk.Tiam;
 
 
 

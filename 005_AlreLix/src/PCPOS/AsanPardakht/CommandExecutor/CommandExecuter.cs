@@ -30,6 +30,11 @@ namespace AlreLix.PCPOS.AsanPardakht.CommandExecutor
             ExecutionError(null, msg);
         }
 
+        protected void ExecutionError(Exception ex)
+        {
+            ExecutionError(ex, "");
+        }
+
         protected void OnFinish(string msg)
         {
             PCPos.IsExecutionInProgress = false;

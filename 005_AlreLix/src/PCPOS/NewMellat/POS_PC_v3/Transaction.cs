@@ -22,7 +22,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
 				byte[] array = new byte[1024];
 				byte[] array2 = null;
 
-				PCPOS.NewMellat.POS_PC_v3.Transaction.Result result = new PCPOS.NewMellat.POS_PC_v3.Transaction.Result();
+				Result result = new Result();
 				string text2 = "";
 
 				result = CheckTransInfo(trans);

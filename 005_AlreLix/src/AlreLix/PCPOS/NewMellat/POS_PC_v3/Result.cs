@@ -150,6 +150,9 @@ namespace AlreLix.PCPOS.NewMellat
             RetOkRequestId = 177,
             RetPosBusy = 178,
             ErrPosPcOther = 200,
+            // names Transaction uses for the same codes
+            ErrPcInvalidInputAdditionaldata = 176,
+            ErrPcInvalidRecRequestCode = 177,
         }
     }
 }

@@ -16,6 +16,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
         public Transaction(Connection conn_Info)
         {
             connectInfo = conn_Info;
+            _logger = SimpleLogger.Instance;
         }
 
         public Transaction(Connection conn_Info, SimpleLogger logger)
