@@ -11,6 +11,10 @@ namespace StandIns
             switch (what)
             {
                 // each stand-in adds its line here
+                case "newmellat": return Banks.LoopbackTerminal.Run(args, 1024, port => new Banks.NewMellatTerminal(port));
+                case "asanpardakht": return Banks.LoopbackTerminal.Run(args, 17000, port => new Banks.AsanPardakhtTerminal(port));
+                case "pasargad": return Banks.LoopbackTerminal.Run(args, 7000, port => new Banks.PasargadTerminal(port));
+                case "parsian": return Banks.LoopbackTerminal.Run(args, 8000, port => new Banks.ParsianTerminal(port));
 
                 default:
                     Console.Error.WriteLine("usage: StandIns <what> [arguments]; see README, section Stand-ins");

@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Threading;
+using System.Threading.Tasks;
+using AlreLix.Models;
+using AlreLix.PCPOS.NewMellat;
+using StandIns.Banks;
+using Xunit;
+
+namespace AlreLix.PcPos.Tests
+{
+    // The purchase as PosService.ProcessNewMellatAsync makes it: NewMellatClient against the stand-in terminal.
+    public class NewMellatTests
+    {
+        static Task<NewMellatResponse> Purchase(int port, decimal amount, CancellationToken token, TimeSpan? timeout = null, string pcId = "61005423")
+        {
+            var request = new PosPaymentRequest
+            {
+                Id = Guid.NewGuid(), Total = amount, InvoiceNumber = "1001", DailyNumber = 7,
+                ReceiptItems = new List<PosReceiptItem> { new PosReceiptItem { Description = "نان سنگک", Price = amount } }
+            };
+            var client = new NewMellatClient("127.0.0.1", port, timeout);
+            string merchantMessage = NewMellatClient.BuildMerchantMessage(request.InvoiceNumber, request.ReceiptItems, request.DailyNumber);
+            return client.PurchaseAsync(request.Total, token, pcId, request.Id.ToString("N"), merchantMessage, string.Empty, string.Empty);
+        }
+
+        [Fact]
+        public async Task Purchase_is_approved_with_the_terminals_numbers()
+        {
+            using var terminal = new NewMellatTerminal();
+            var r = await Purchase(terminal.Port, 125000, CancellationToken.None);
+
+            Assert.Equal(100, r.ReturnCode);
+            Assert.Matches("^[0-9]{6}000001$", r.SerialTransaction);
+            Assert.Equal("1", r.TraceNumber);
+            Assert.Equal("603799***1234", r.Pan);
+            Assert.Equal("125000", r.Amount);
+            Assert.Equal(terminal.TerminalId, r.TerminalNumber);
+            Assert.Equal(32, r.RequestId.Length);
+        }
+
+        [Theory]
+        [InlineData(CustomerAction.Decline, 51)]
+        [InlineData(CustomerAction.Cancel, 114)]
+        public async Task Declined_or_cancelled_on_the_terminal(CustomerAction action, int returnCode)
+        {
+            using var terminal = new NewMellatTerminal { Action = action };
+            var r = await Purchase(terminal.Port, 5000, CancellationToken.None);
+            Assert.Equal(returnCode, r.ReturnCode);
+        }
+
+        [Fact]
+        public async Task Cancel_during_the_purchase_frees_the_socket_at_once()
+        {
+            using var terminal = new NewMellatTerminal { Delay = TimeSpan.FromSeconds(30) };
+            using var cts = new CancellationTokenSource(300);
+            var watch = Stopwatch.StartNew();
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Purchase(terminal.Port, 5000, cts.Token));
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), watch.Elapsed.ToString());
+        }
+
+        [Fact]
+        public async Task Answer_with_a_bad_crc_is_refused()
+        {
+            using var terminal = new NewMellatTerminal { LineNoise = true };
+            var r = await Purchase(terminal.Port, 5000, CancellationToken.None);
+            Assert.Equal(164, r.ReturnCode);
+        }
+
+        [Fact]
+        public async Task Terminal_that_does_not_answer_times_out()
+        {
+            using var terminal = new NewMellatTerminal { Delay = TimeSpan.FromSeconds(30) };
+            var r = await Purchase(terminal.Port, 5000, CancellationToken.None, TimeSpan.FromMilliseconds(500));
+            Assert.Equal(170, r.ReturnCode);
+        }
+
+        [Fact]
+        public async Task Two_terminals_at_once_each_answer_their_own_purchase()
+        {
+            using var first = new NewMellatTerminal { TerminalId = "11111111", Delay = TimeSpan.FromMilliseconds(300) };
+            using var second = new NewMellatTerminal { TerminalId = "22222222", Action = CustomerAction.Decline };
+            var a = Purchase(first.Port, 1000, CancellationToken.None);
+            var b = Purchase(second.Port, 2000, CancellationToken.None);
+
+            var (ra, rb) = (await a, await b);
+            Assert.Equal((100, "11111111"), (ra.ReturnCode, ra.TerminalNumber));
+            Assert.Equal((51, "22222222"), (rb.ReturnCode, rb.TerminalNumber));
+        }
+    }
+}
