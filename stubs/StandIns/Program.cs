@@ -11,6 +11,7 @@ namespace StandIns
             switch (what)
             {
                 // each stand-in adds its line here
+                case "sadad": return Banks.SadadTerminal.Run(args);
 
                 default:
                     Console.Error.WriteLine("usage: StandIns <what> [arguments]; see README, section Stand-ins");

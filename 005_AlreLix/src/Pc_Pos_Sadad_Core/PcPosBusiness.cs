@@ -64,7 +64,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
 
         internal static readonly string URL;
-        private static readonly ResourceSet ResourceSet = Res.ResourceManager.GetResourceSet(CultureInfo.CurrentCulture, true, true);
+        private static readonly ResourceSet ResourceSet = ResEn.ResourceManager.GetResourceSet(CultureInfo.CurrentCulture, true, true);
 
         private static Dictionary<string, IModem> modems;
         private static Dictionary<string, bool> progresses;
@@ -287,6 +287,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             set
             {
                 port = value;
+                (Modem as NetworkModem)?.Port = value;
             }
         }
 
@@ -1701,7 +1702,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnSaleResult?.BeginInvoke(this, posResult, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, posResult);
                     return posResult;
                 }
                 var result1 = posResult;
@@ -1742,7 +1743,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                     {
                         SignalAutoResetEvent(result);
                     }
-                    this.OnSaleResult?.BeginInvoke(this, result, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, result);
                     return result;
                 }
                 var result1 = result;
@@ -1756,7 +1757,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                     new Action<PcPosOperationMode>(s =>
                     {
                         MagicSaleTransaction(asyncType);
-                    }).BeginInvoke(PcPosOperationMode.Async, null, null);
+                    }).InvokeAsync(PcPosOperationMode.Async);
                     return null;
                 }
 
@@ -1785,14 +1786,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                         SignalAutoResetEvent(response);
                     }
 
-                    this.OnSaleResult?.BeginInvoke(this, response, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -1835,7 +1836,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                         SignalAutoResetEvent(result);
                     }
 
-                    this.OnSaleResult?.BeginInvoke(this, result, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -1850,7 +1851,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                     new Action<PcPosOperationMode>(s =>
                     {
                         MagicSaleTransaction(asyncType);
-                    }).BeginInvoke(PcPosOperationMode.Async, null, null);
+                    }).InvokeAsync(PcPosOperationMode.Async);
                     return null;
                 }
 
@@ -1884,14 +1885,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                         SignalAutoResetEvent(response);
                     }
 
-                    this.OnSaleResult?.BeginInvoke(this, response, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -1934,7 +1935,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                         SignalAutoResetEvent(result);
                     }
 
-                    this.OnSaleResult?.BeginInvoke(this, result, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -1950,7 +1951,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                     new Action<PcPosOperationMode>(s =>
                     {
                         MagicSaleTransaction(asyncType);
-                    }).BeginInvoke(PcPosOperationMode.Async, null, null);
+                    }).InvokeAsync(PcPosOperationMode.Async);
                     return null;
                 }
 
@@ -1984,14 +1985,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                         SignalAutoResetEvent(response);
                     }
 
-                    this.OnSaleResult?.BeginInvoke(this, response, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -2034,7 +2035,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                         SignalAutoResetEvent(result);
                     }
 
-                    this.OnSaleResult?.BeginInvoke(this, result, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -2050,7 +2051,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                     new Action<PcPosOperationMode>(s =>
                     {
                         MagicSaleTransaction(asyncType);
-                    }).BeginInvoke(PcPosOperationMode.Async, null, null);
+                    }).InvokeAsync(PcPosOperationMode.Async);
                     return null;
                 }
 
@@ -2080,14 +2081,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                         SignalAutoResetEvent(response);
                     }
 
-                    this.OnSaleResult?.BeginInvoke(this, response, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -2221,7 +2222,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                        }
 
                        var response = this.SyncCardInfo();
-                       this.OnCardInfoResult?.BeginInvoke(this, response, null, null);
+                       this.OnCardInfoResult?.InvokeAsync(this, response);
                        this.ChangeProgressState(false);
 
                        if (response.PcPosStatusCode == 4)
@@ -2338,7 +2339,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                     if (asyncType == PcPosOperationMode.Async)
                     {
-                        this.OnCardInfoResult?.BeginInvoke(this, result, null, null);
+                        this.OnCardInfoResult?.InvokeAsync(this, result);
                         return result;
                     }
                     return result;
@@ -2357,14 +2358,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                             var response = cardInfo.Start(s);
                             this.HandleSerialPort();
 
-                            this.OnCardInfoResult?.BeginInvoke(this, response, null, null);
+                            this.OnCardInfoResult?.InvokeAsync(this, response);
                             if (this.activity.Count > 0)
                             {
                                 this.activity.Pop();
                             }
 
                             this.ChangeProgressState(false);
-                        }).BeginInvoke(serialNo, null, null);
+                        }).InvokeAsync(serialNo);
                         return null;
                     }
 
@@ -2441,7 +2442,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnSaleResult?.BeginInvoke(this, result, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, result);
                     return result;
                 }
                 return result;
@@ -2462,14 +2463,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = foodBasket.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnSaleResult?.BeginInvoke(this, response, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -2527,7 +2528,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnSaleResult?.BeginInvoke(this, result, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, result);
                     return result;
                 }
                 return result;
@@ -2548,14 +2549,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = foodBasket.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnSaleResult?.BeginInvoke(this, response, null, null);
+                    this.OnSaleResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -2615,7 +2616,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnBillPaymentResult?.BeginInvoke(this, result, null, null);
+                    this.OnBillPaymentResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -2637,14 +2638,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = transaction.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnBillPaymentResult?.BeginInvoke(this, response, null, null);
+                    this.OnBillPaymentResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -2725,7 +2726,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnInquiriedIdentifiedSaleResult?.BeginInvoke(this, result, null, null);
+                    this.OnInquiriedIdentifiedSaleResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -2746,14 +2747,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = transaction.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnInquiriedIdentifiedSaleResult?.BeginInvoke(this, response, null, null);
+                    this.OnInquiriedIdentifiedSaleResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -2853,7 +2854,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnInquiriedIdentifiedSaleResult?.BeginInvoke(this, result, null, null);
+                    this.OnInquiriedIdentifiedSaleResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -2875,14 +2876,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = transaction.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnInquiriedIdentifiedSaleResult?.BeginInvoke(this, response, null, null);
+                    this.OnInquiriedIdentifiedSaleResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -2958,7 +2959,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnGovernmentInquiriedIdentifiedSaleResult?.BeginInvoke(this, result, null, null);
+                    this.OnGovernmentInquiriedIdentifiedSaleResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -2988,14 +2989,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = transaction.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnGovernmentInquiriedIdentifiedSaleResult?.BeginInvoke(this, response, null, null);
+                    this.OnGovernmentInquiriedIdentifiedSaleResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -3064,7 +3065,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnReportResult?.BeginInvoke(this, result, null, null);
+                    this.OnReportResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -3085,14 +3086,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = report.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnReportResult?.BeginInvoke(this, response, null, null);
+                    this.OnReportResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -3139,7 +3140,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnReportResult?.BeginInvoke(this, result, null, null);
+                    this.OnReportResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -3160,14 +3161,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = report.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnReportResult?.BeginInvoke(this, response, null, null);
+                    this.OnReportResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -3226,7 +3227,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnReportResult?.BeginInvoke(this, result, null, null);
+                    this.OnReportResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -3246,14 +3247,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = search.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnReportResult?.BeginInvoke(this, response, null, null);
+                    this.OnReportResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -3295,7 +3296,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnPosDeviceInfoResult?.BeginInvoke(this, result, null, null);
+                    this.OnPosDeviceInfoResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -3314,14 +3315,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = info.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnPosDeviceInfoResult?.BeginInvoke(this, response, null, null);
+                    this.OnPosDeviceInfoResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 
@@ -3368,7 +3369,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
                 if (asyncType == PcPosOperationMode.Async)
                 {
-                    this.OnAccountInfoResult?.BeginInvoke(this, result, null, null);
+                    this.OnAccountInfoResult?.InvokeAsync(this, result);
                     return result;
                 }
 
@@ -3388,14 +3389,14 @@ namespace AlreLix.PCPOS.Sadad.Core
                     var response = info.Start(s);
                     this.HandleSerialPort();
 
-                    this.OnAccountInfoResult?.BeginInvoke(this, response, null, null);
+                    this.OnAccountInfoResult?.InvokeAsync(this, response);
                     if (this.activity.Count > 0)
                     {
                         this.activity.Pop();
                     }
 
                     this.ChangeProgressState(false);
-                }).BeginInvoke(serialNo, null, null);
+                }).InvokeAsync(serialNo);
                 return null;
             }
 

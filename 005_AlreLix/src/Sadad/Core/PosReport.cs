@@ -132,7 +132,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             {
                 try
                 {
-                    if (string.IsNullOrEmpty(_pan) || _pan.StartsWith("\0"))
+                    if (string.IsNullOrEmpty(_pan) || _pan.StartsWith('\0'))
                     {
                         return string.Empty;
                     }

@@ -51,7 +51,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             {
                 try
                 {
-                    if (string.IsNullOrEmpty(_pan) || _pan.StartsWith("\0"))
+                    if (string.IsNullOrEmpty(_pan) || _pan.StartsWith('\0'))
                     {
                         return string.Empty;
                     }
@@ -90,7 +90,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             {
                 if (PcPosStatus != Utility.ErrorMessage(4))
                     return string.Empty;
-                var rm = Res.ResourceManager.GetResourceSet(System.Globalization.CultureInfo.CurrentCulture, true, true);
+                var rm = ResEn.ResourceManager.GetResourceSet(System.Globalization.CultureInfo.CurrentCulture, true, true);
                 var d = rm.GetString($"SwitchCode_{ResponseCode}");
                 if (string.IsNullOrEmpty(d))
                     d = rm.GetString($"PosCode_{ResponseCode}");

@@ -105,7 +105,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                 Result.TransactionDate = transactionDate;
                 Result.TransactionTime = transactionTime;
 
-                Result.PcPosStatusCode = (int)PcPosStatusCode.Success;
+                Result.PcPosStatusCode = (int)Core.PcPosStatusCode.Success;
                 return Result;
             }
             catch (Exception ex)
@@ -130,7 +130,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                 catch (Exception ex)
                 {
                     Utility.LogPcPos(ex);
-                    return new PosResult { OrderId = OrderId, PcPosStatusCode = (int)PcPosStatusCode.Cancel, ResponseCode = ((int)SadadErrorCodes.PcPosNotConnected).ToString() };
+                    return new PosResult { OrderId = OrderId, PcPosStatusCode = (int)Core.PcPosStatusCode.Cancel, ResponseCode = ((int)SadadErrorCodes.PcPosNotConnected).ToString() };
                 }
 
                 message.SetPacketType(PacketType.Inm);
@@ -194,22 +194,22 @@ namespace AlreLix.PCPOS.Sadad.Core
             catch (SocketException ex)
             {
                 Utility.LogPcPos(ex);
-                result = new PosResult { OrderId = OrderId, PcPosStatusCode = (int)PcPosStatusCode.Cancel, ResponseCode = ((int)SadadErrorCodes.PcPosNotConnected).ToString() };
+                result = new PosResult { OrderId = OrderId, PcPosStatusCode = (int)Core.PcPosStatusCode.Cancel, ResponseCode = ((int)SadadErrorCodes.PcPosNotConnected).ToString() };
             }
             catch (System.IO.IOException ex)
             {
                 Utility.LogPcPos(ex);
-                result = new PosResult { OrderId = OrderId, PcPosStatusCode = (int)PcPosStatusCode.Cancel, ResponseCode = ((int)SadadErrorCodes.PcPosNotConnected).ToString() };
+                result = new PosResult { OrderId = OrderId, PcPosStatusCode = (int)Core.PcPosStatusCode.Cancel, ResponseCode = ((int)SadadErrorCodes.PcPosNotConnected).ToString() };
             }
             catch (BaseExceptions ex)
             {
                 Utility.LogPcPos(ex);
-                result = new PosResult { OrderId = OrderId, PcPosStatusCode = (int)PcPosStatusCode.Failed, ResponseCode = ((int)ex.ResponseCode).ToString() };
+                result = new PosResult { OrderId = OrderId, PcPosStatusCode = (int)Core.PcPosStatusCode.Failed, ResponseCode = ((int)ex.ResponseCode).ToString() };
             }
             catch (Exception ex)
             {
                 Utility.LogPcPos(ex);
-                result = new PosResult { OrderId = OrderId, PcPosStatusCode = (int)PcPosStatusCode.Failed };
+                result = new PosResult { OrderId = OrderId, PcPosStatusCode = (int)Core.PcPosStatusCode.Failed };
             }
             finally
             {
