@@ -17,6 +17,7 @@ namespace StandIns
                 case "asanpardakht": return Banks.LoopbackTerminal.Run(args, 17000, port => new Banks.AsanPardakhtTerminal(port));
                 case "pasargad": return Banks.LoopbackTerminal.Run(args, 7000, port => new Banks.PasargadTerminal(port));
                 case "parsian": return Banks.LoopbackTerminal.Run(args, 8000, port => new Banks.ParsianTerminal(port));
+                case "sadad": return Banks.SadadTerminal.Run(args);
 
                 default:
                     Console.Error.WriteLine("usage: StandIns <what> [arguments]; see README, section Stand-ins");
