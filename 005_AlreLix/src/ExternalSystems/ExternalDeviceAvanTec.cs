@@ -1,3 +1,4 @@
+using MM_POS_Classlib2_2;
 
 namespace PcPosClassLibrary
 {

@@ -4,9 +4,11 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Net.Sockets;
 using System.Threading;
+using Message;
 using System.IO;
 using System.IO.Ports;
 using System.Collections;
+using Paliz.Sdk.Tiam;
 
 
 

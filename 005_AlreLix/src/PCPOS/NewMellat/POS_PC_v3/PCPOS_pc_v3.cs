@@ -6,6 +6,8 @@ using System.Text.RegularExpressions;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Data.Common;
+using MKII.Model;
+using Radin6700;
 using AlreLix.PCPOS.NewMellat.POS_PC;
 
 namespace AlreLix.PCPOS.NewMellat.POS_PC_v3

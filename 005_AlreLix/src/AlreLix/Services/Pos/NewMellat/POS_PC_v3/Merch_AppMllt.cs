@@ -7,6 +7,9 @@ using System.IO.Ports;
 using System.IO;
 using System.Windows;
 using System.Net.Sockets;
+using MKII.Interface;
+using AlreLix.Model;
+using AlreLix.Services.Pos.NewMellat;
 
 namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
 {
