@@ -269,7 +269,7 @@ namespace AlreLix.Services
                         return;
                     }
 
-                    if (!string.IsNullOrWhiteSpace(_settings.ApiBearerKey) && !ApiServerHelper.ValidateAuthorization(context.Request, _settings.ApiBearerKey))
+                    if (!string.IsNullOrWhiteSpace(_settings.ApiBearerKey) && !IsAuthorized(context.Request, _settings.ApiBearerKey))
                     {
                         response.Headers["WWW-Authenticate"] = "Bearer";
                         await WriteProblemAsync(response, HttpStatusCode.Unauthorized, "دسترسی غیرمجاز.").ConfigureAwait(false);

@@ -24,6 +24,10 @@ namespace AlreLix.Services.Radin
         private readonly List<Func<ScaleEntity, Workstation, IDisposable>> _observers = new();
         private readonly object _observerLock = new();
 
+        public RadingLegacyWorkstationManager() : this(WelvoLia.Api.ScaleRepository.GetScaleByScaleIdAsync)
+        {
+        }
+
         public RadingLegacyWorkstationManager(Func<int, Task<ScaleEntity?>> scaleAccessor)
         {
             _scaleAccessor = scaleAccessor;
@@ -137,7 +141,7 @@ namespace AlreLix.Services.Radin
             return (result, GetError(workstation, result));
         }
 
-        public async Task<(CommandResult Result, int Count, string? DateTime, string? SerialNumber, string? Error)> SendPingAsync(int scaleId, CancellationToken cancellationToken)
+        public async Task<(CommandResult Result, int WorkstationNumber, string? ActiveUserName, string? ActiveUserRole, string? Error)> SendPingAsync(int scaleId, CancellationToken cancellationToken)
         {
             var workstation = await GetOrCreateAsync(scaleId, cancellationToken).ConfigureAwait(false);
             var result = workstation.SendPing(out var count, out var dateTime, out var serial);

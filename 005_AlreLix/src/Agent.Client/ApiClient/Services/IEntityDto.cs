@@ -1,0 +1,7 @@
+namespace AlreLix.Reports
+{
+    public interface IEntityDto<TPrimaryKey>
+    {
+        TPrimaryKey Id { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace AlreLix.Models
+{
+    public enum CashDrawerType
+    {
+        None,
+        Printer,
+        Serial,
+        Usb
+    }
+}

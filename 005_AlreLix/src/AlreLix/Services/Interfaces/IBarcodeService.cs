@@ -1,0 +1,11 @@
+using System.Threading;
+using AlreLix.Models;
+
+namespace AlreLix.Services.Interfaces
+{
+    public interface IBarcodeService
+    {
+        void Start(AgentSettings settings, CancellationToken token);
+        void Stop();
+    }
+}
