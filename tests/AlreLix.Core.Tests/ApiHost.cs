@@ -24,6 +24,8 @@ namespace AlreLix.Core.Tests
             Directory.CreateDirectory(DataDirectory);
             Services = EvvoDorService.Program.ConfigureServices(new FixedSettings(settings), DataDirectory);
             Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{settings.ApiPort}"), Timeout = TimeSpan.FromSeconds(30) };
+            // The managed HttpListener (Linux) now and then drops a kept-alive connection under load; http.sys, where the service runs, does not.
+            Http.DefaultRequestHeaders.ConnectionClose = true;
             if (!string.IsNullOrEmpty(settings.ApiBearerKey))
             {
                 Http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", settings.ApiBearerKey);

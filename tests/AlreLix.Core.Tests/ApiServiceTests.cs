@@ -144,7 +144,7 @@ namespace AlreLix.Core.Tests
             Assert.Equal("Deli", body.GetProperty("name").GetString());
             Assert.False(body.GetProperty("isEnabled").GetBoolean());
 
-            (status, body) = await host.SendAsync(HttpMethod.Put, "/api/scales/3", new { scaleId = 3, name = "Bakery", ipAddress = "127.0.0.2", port = 3000, model = 2, isEnabled = true });
+            (status, body) = await host.SendAsync(HttpMethod.Put, "/api/scales/3", new { scaleId = 3, name = "Bakery", ipAddress = "127.0.0.2", port = 3000, model = 2, isEnabled = false });
             Assert.Equal(HttpStatusCode.OK, status);
             (_, body) = await host.SendAsync(HttpMethod.Get, "/api/scales");
             var stored = body.EnumerateArray().Single();
