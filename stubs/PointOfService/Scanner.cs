@@ -1,6 +1,7 @@
 // Stand-in for the scanner part of Microsoft POS for .NET (PosExplorer, DeviceInfo, Scanner, ControlState, DataEventArgs).
-// No service objects are installed here: PosExplorer knows one simulated scanner, "ScannerSimulator", whose scans are
-// handed in with Scanner.SimulateScan and reach the application through DataEvent, as a real scanner's would.
+// No service objects are installed here: PosExplorer knows one simulated scanner, "ScannerSimulator" (Scanner.Simulator),
+// whose scans are handed in with Scanner.Simulator.SimulateScan and reach the application through DataEvent, as a real
+// scanner's would.
 using System;
 using System.Collections.Generic;
 
@@ -57,12 +58,15 @@ namespace Microsoft.PointOfService
                 throw new ArgumentException("Unknown device.", nameof(device));
             }
 
-            return new Scanner();
+            return Scanner.Simulator;
         }
     }
 
     public class Scanner
     {
+        /// <summary>The one simulated device that PosExplorer hands out.</summary>
+        public static Scanner Simulator { get; } = new Scanner();
+
         public event DataEventHandler DataEvent;
 
         public ControlState State { get; private set; } = ControlState.Closed;

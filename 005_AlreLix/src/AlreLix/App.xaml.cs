@@ -57,7 +57,6 @@ namespace AlreLix
         private ISignalRClient _signalRClient;
         private IApiService _apiService;
         private UpdateController _updateController;
-        private const string AgentUpdateDirectorUrl = "http://203.0.113.10:8090/update/cerpagent/Director.Xml";
         private static readonly ILog _log = LogManager.GetLogger(typeof(App));
 
         protected override async void OnStartup(StartupEventArgs e)
@@ -400,6 +399,9 @@ namespace AlreLix
             _barcode.Start(wsSettings, _wsTokenSource.Token);
             _log.Info("Barcode service started.");
 
+            _signalRClient = _serviceProvider.GetRequiredService<ISignalRClient>();
+            StartSignalRClient(wsSettings, _wsTokenSource.Token);
+
             _log.Info("Skipping IScaleService start in AlreLix to avoid scale communication conflicts.");
             CheckForUpdate();
             if (e.Args.Length > 0)
@@ -609,7 +611,8 @@ namespace AlreLix
                 _updateController = new UpdateController();
                 _updateController.ApplicationId = new System.Guid("00000000-0000-0000-0000-000000000000");
                 _updateController.PublicKeyToken = @"<RSAKeyValue><Modulus>UPDATE_PUBLIC_KEY_MODULUS_PLACEHOLDER</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
-                _updateController.UpdateLocation = GetUpdateLocationFromDirectorUrl(AgentUpdateDirectorUrl);
+                _updateController.UpdateLocation = GetUpdateLocationFromDirectorUrl(
+                    _serviceProvider.GetRequiredService<ISettingsService>().LoadSettings().UpdateDirectorUrl);
                 _updateController.UseHostAssemblyVersion = false;
                 _updateController.Version = new Version(fileVersion);
                 _updateController.ElevationType = UpdateElevationType.RequireAdministratorPrivilege;
@@ -677,7 +680,15 @@ namespace AlreLix
             _barcode?.Start(settings, token);
             _posScaleService?.Stop();
             _posScaleService?.Start(settings, token);
+            _signalRClient?.StopAsync();
+            StartSignalRClient(settings, token);
             return Task.CompletedTask;
+        }
+
+        private void StartSignalRClient(Models.AgentSettings settings, CancellationToken token)
+        {
+            _signalRClient?.StartAsync(settings, token).ContinueWith(
+                t => _log.Error("SignalR client start failed.", t.Exception), TaskContinuationOptions.OnlyOnFaulted);
         }
 
         private ServiceProvider ConfigureServices()
@@ -711,6 +722,7 @@ namespace AlreLix
             services.AddSingleton<IScaleService, DisabledScaleService>();
             services.AddSingleton<IWebSocketServer, WebSocketServer>();
             services.AddSingleton<IApiService, ApiService>();
+            services.AddSingleton<ISignalRClient, SignalRClient>();
             services.AddSingleton<ICallerIdService, CallerIdService>();
             services.AddSingleton<IBarcodeService, BarcodeService>();
             services.AddSingleton<IPosScaleService, PosScaleService>();
@@ -744,6 +756,7 @@ namespace AlreLix
                 _barcode?.Stop();
                 _posScaleService?.Stop();
                 _apiService?.StopAsync();
+                _signalRClient?.StopAsync();
                 _wsTokenSource?.Cancel();
             }
             catch (Exception)

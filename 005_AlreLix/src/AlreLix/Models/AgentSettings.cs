@@ -14,6 +14,8 @@ namespace AlreLix.Models
 
         public string ApiBearerKey { get; set; } = string.Empty;
 
+        public string UpdateDirectorUrl { get; set; } = "http://203.0.113.10:8090/update/cerpagent/Director.Xml";
+
         public string Language { get; set; } = "English";
 
         public List<BarcodeDeviceSettings> BarcodeScanners { get; set; } = new List<BarcodeDeviceSettings>();

@@ -225,7 +225,7 @@ namespace AlreLix.Reports
                 }
 
                 var r = new StiReport();
-                r.LoadEncryptedReportFromString(report.ReportContent, "REPORT_PASSWORD_PLACEHOLDER");
+                r.LoadEncryptedReportFromString(report.ReportContent, "REPORT_ENCRYPTION_KEY_PLACEHOLDER");
 
                 ReportHelper.AddJsonReferences(r);
                 r.Compile();

@@ -1,0 +1,129 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
+using AlreLix.Models;
+using AlreLix.Services;
+using CallerIdTestDriver;
+using Microsoft.PointOfService;
+using Xunit;
+
+namespace AlreLix.App.Tests
+{
+    // The tray app's WebSocket server with the core services App joins to it (the WPF-only report and POS services
+    // are not constructed here), on a free port of 127.0.0.1, and the web page's side as a WebSocket client.
+    public sealed class AgentWebSocketTests : IAsyncLifetime
+    {
+        private readonly CancellationTokenSource _cts = new CancellationTokenSource();
+        private readonly ClientWebSocket _client = new ClientWebSocket();
+        private WebSocketServer _server;
+        private CallerIdService _callerId;
+        private BarcodeService _barcode;
+
+        public async Task InitializeAsync()
+        {
+            var settings = new AgentSettings
+            {
+                WebSocketIp = "127.0.0.1",
+                WebSocketPort = FreePort(),
+                CallerIdDriverPath = typeof(CallerIdProcessor).Assembly.Location,
+                CallerIdModel = "TestDriver",
+                BarcodeScanners = { new BarcodeDeviceSettings { LogicalName = "ScannerSimulator" } }
+            };
+            _server = new WebSocketServer(null, new PrinterService(new SettingsService()), null, null, new DisabledScaleService());
+            await _server.StartAsync(settings, _cts.Token);
+            _callerId = new CallerIdService(_server);
+            _callerId.Start(settings, _cts.Token);
+            _barcode = new BarcodeService(_server);
+            _barcode.Start(settings, _cts.Token);
+            await _client.ConnectAsync(new Uri($"ws://127.0.0.1:{settings.WebSocketPort}/"), Timeout());
+        }
+
+        public Task DisposeAsync()
+        {
+            _barcode.Stop();
+            _callerId.Stop();
+            _client.Abort();
+            _cts.Cancel();
+            return Task.CompletedTask;
+        }
+
+        [Fact]
+        public async Task ScaleActionsAreAnsweredByTheDisabledScaleServiceAndUnknownOnesWithAnError()
+        {
+            var scale = await AskAsync(new { action = "scale.start", number = 1 });
+            Assert.Equal("scale.start.result", scale.GetProperty("type").GetString());
+            Assert.False(scale.GetProperty("success").GetBoolean());
+            Assert.Contains("EvvoDorService", scale.GetProperty("message").GetString());
+
+            var unknown = await AskAsync(new { action = "coffee.make" });
+            Assert.Equal("error", unknown.GetProperty("type").GetString());
+            Assert.Contains("coffee.make", unknown.GetProperty("message").GetString());
+        }
+
+        [Fact]
+        public async Task ScannedBarcodeIsPushedToThePage()
+        {
+            Assert.True(Scanner.Simulator.SimulateScan(Encoding.UTF8.GetBytes("6261234567890")));
+
+            var push = await ReceiveAsync(m => m.TryGetProperty("type", out var type) && type.GetString() == "barcode");
+            Assert.Equal("6261234567890", push.GetProperty("value").GetString());
+            Assert.True(Scanner.Simulator.DataEventEnabled);
+        }
+
+        [Fact]
+        public async Task CallerIdRingIsPushedAsAnIncomingCall()
+        {
+            CallerIdTestDevice.Ring(2, "09121234567");
+
+            var push = await ReceiveAsync(m => m.TryGetProperty("Type", out var type) && type.GetString() == "callerIdIncoming");
+            Assert.Equal(2, push.GetProperty("LineNumber").GetInt32());
+            Assert.Equal("09121234567", push.GetProperty("Number").GetString());
+        }
+
+        private async Task<JsonElement> AskAsync(object request)
+        {
+            var bytes = JsonSerializer.SerializeToUtf8Bytes(request);
+            await _client.SendAsync(bytes, WebSocketMessageType.Text, true, Timeout());
+            return await ReceiveAsync(_ => true);
+        }
+
+        private async Task<JsonElement> ReceiveAsync(Func<JsonElement, bool> wanted)
+        {
+            var token = Timeout();
+            var buffer = new byte[8192];
+            while (true)
+            {
+                var message = new StringBuilder();
+                WebSocketReceiveResult result;
+                do
+                {
+                    result = await _client.ReceiveAsync(buffer, token);
+                    message.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                }
+                while (!result.EndOfMessage);
+
+                var element = JsonDocument.Parse(message.ToString()).RootElement;
+                if (wanted(element))
+                {
+                    return element;
+                }
+            }
+        }
+
+        private static CancellationToken Timeout() => new CancellationTokenSource(TimeSpan.FromSeconds(15)).Token;
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+    }
+}
