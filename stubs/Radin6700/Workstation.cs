@@ -1,13 +1,13 @@
 // Stand-in for the Radin 6700 SDK workstation (Radin6700.LegacyRadinHelperClasses). The vendor protocol is not in the
 // code, so this speaks a plain line protocol of its own over TCP to the scale's address: each command is one JSON line
 // {"cmd":name,"scaleId":n,"args":...}; the scale answers one JSON line {"result":"null_ok"|..., "error":..., "out":{...}}.
+// While reading is on, the scale sends each invoice as {"event":"invoice","header":{...},"details":[...]}.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Net.Sockets;
-using System.Text;
 using System.Text.Json;
 using Radin6700.LegacyRadinModel;
+using ScaleSdkStandIn;
 
 namespace Radin6700.LegacyRadinHelperClasses
 {
@@ -21,10 +21,10 @@ namespace Radin6700.LegacyRadinHelperClasses
 
     public class Workstation : IDisposable
     {
-        private TcpClient _client;
-        private StreamReader _reader;
-        private StreamWriter _writer;
+        private JsonLineChannel _channel;
         private int _scaleId;
+
+        public event EventHandler<InvoiceReceivedEventArgs> InvoiceReceived;
 
         public string LastError { get; private set; }
 
@@ -33,16 +33,14 @@ namespace Radin6700.LegacyRadinHelperClasses
             try
             {
                 _scaleId = scaleId;
-                _client = new TcpClient();
-                if (!_client.ConnectAsync(ip, port).Wait(TimeSpan.FromSeconds(5)))
+                var client = new TcpClient();
+                if (!client.ConnectAsync(ip, port).Wait(TimeSpan.FromSeconds(5)))
                 {
                     throw new TimeoutException($"No answer from {ip}:{port}.");
                 }
 
-                var stream = _client.GetStream();
-                stream.ReadTimeout = 10000;
-                _reader = new StreamReader(stream, Encoding.UTF8);
-                _writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+                _channel = new JsonLineChannel(client, (_, e) => InvoiceReceived?.Invoke(this, e.Deserialize<InvoiceReceivedEventArgs>(JsonLineChannel.Json)));
+
                 return Send("Start", new { keyClassCode, isDirectConnection }, out _);
             }
             catch (Exception ex)
@@ -64,13 +62,13 @@ namespace Radin6700.LegacyRadinHelperClasses
         public CommandResult SendMessage(string message, string title, int duration, bool closeByKey, bool beep)
             => Send("SendMessage", new { message, title, duration, closeByKey, beep }, out _);
 
-        public CommandResult SendPing(out int count, out string dateTime, out string serial)
+        public CommandResult SendPing(out int workstationNumber, out string activeUserName, out string activeUserRole)
         {
             var result = Send("SendPing", null, out var output);
             var hasOutput = output.ValueKind == JsonValueKind.Object;
-            count = hasOutput && output.TryGetProperty("count", out var c) ? c.GetInt32() : 0;
-            dateTime = hasOutput && output.TryGetProperty("dateTime", out var d) ? d.GetString() : null;
-            serial = hasOutput && output.TryGetProperty("serial", out var s) ? s.GetString() : null;
+            workstationNumber = hasOutput && output.TryGetProperty("workstationNumber", out var n) ? n.GetInt32() : 0;
+            activeUserName = hasOutput && output.TryGetProperty("activeUserName", out var u) ? u.GetString() : null;
+            activeUserRole = hasOutput && output.TryGetProperty("activeUserRole", out var r) ? r.GetString() : null;
             return result;
         }
 
@@ -95,14 +93,14 @@ namespace Radin6700.LegacyRadinHelperClasses
 
         public void Dispose()
         {
-            _client?.Dispose();
-            _client = null;
+            _channel?.Dispose();
+            _channel = null;
         }
 
         private CommandResult Send(string command, object args, out JsonElement output)
         {
             output = default;
-            if (_client == null)
+            if (_channel == null)
             {
                 LastError = "Not connected.";
                 return CommandResult.NoConnection;
@@ -110,15 +108,10 @@ namespace Radin6700.LegacyRadinHelperClasses
 
             try
             {
-                lock (_client)
-                {
-                    _writer.WriteLine(JsonSerializer.Serialize(new { cmd = command, scaleId = _scaleId, args }));
-                    var line = _reader.ReadLine() ?? throw new IOException("Connection closed by the scale.");
-                    var reply = JsonDocument.Parse(line).RootElement;
-                    LastError = reply.TryGetProperty("error", out var error) ? error.GetString() : null;
-                    output = reply.TryGetProperty("out", out var o) ? o : default;
-                    return Enum.TryParse<CommandResult>(reply.GetProperty("result").GetString(), out var result) ? result : CommandResult.Reject;
-                }
+                var reply = _channel.Request(new { cmd = command, scaleId = _scaleId, args });
+                LastError = reply.TryGetProperty("error", out var error) ? error.GetString() : null;
+                output = reply.TryGetProperty("out", out var o) ? o : default;
+                return Enum.TryParse<CommandResult>(reply.GetProperty("result").GetString(), out var result) ? result : CommandResult.Reject;
             }
             catch (Exception ex)
             {

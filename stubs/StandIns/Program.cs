@@ -18,6 +18,10 @@ namespace StandIns
                 case "pasargad": return Banks.LoopbackTerminal.Run(args, 7000, port => new Banks.PasargadTerminal(port));
                 case "parsian": return Banks.LoopbackTerminal.Run(args, 8000, port => new Banks.ParsianTerminal(port));
                 case "sadad": return Banks.SadadTerminal.Run(args);
+                case "dalbebex-receipts": return DalbebexScaleStandIn.RunReceipts(args);
+                case "radin-scale": return RadinScaleStandIn.Run(args);
+                case "mk2-scale": return Mk2ScaleStandIn.Run(args);
+                case "serial-scale": return SerialScaleStandIn.Run(args);
 
                 default:
                     Console.Error.WriteLine("usage: StandIns <what> [arguments]; see README, section Stand-ins");

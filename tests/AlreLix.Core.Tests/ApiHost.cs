@@ -61,14 +61,14 @@ namespace AlreLix.Core.Tests
         public async ValueTask DisposeAsync()
         {
             _cts.Cancel();
-            await Services.GetRequiredService<IApiService>().StopAsync();
+            await EvvoDorService.Program.StopAsync(Services);
             Http.Dispose();
             await Services.DisposeAsync();
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             Directory.Delete(DataDirectory, true);
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

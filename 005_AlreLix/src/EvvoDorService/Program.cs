@@ -9,13 +9,14 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using AlreLix.Configuration;
 using AlreLix.Ef;
+using AlreLix.Models;
 using AlreLix.Services;
 using AlreLix.Services.Interfaces;
 
 namespace EvvoDorService
 {
     /// <summary>
-    /// سرویس EvvoDorService: همان سرویس‌های بدون رابط کاربری App، مایگریشن دیتابیس و API محلی HTTP
+    /// سرویس EvvoDorService: همان سرویس‌های بدون رابط کاربری App، مایگریشن دیتابیس، API محلی HTTP و دریافت فاکتور ترازوها
     /// </summary>
     public static class Program
     {
@@ -45,6 +46,17 @@ namespace EvvoDorService
                 var options = sp.GetRequiredService<DbContextOptions<AgentDbContext>>();
                 return () => new AgentDbContext(options);
             });
+            services.AddSingleton<Func<int, Task<ScaleEntity>>>(sp =>
+            {
+                var dbContextFactory = sp.GetRequiredService<Func<AgentDbContext>>();
+                return async scaleId =>
+                {
+                    using var db = dbContextFactory();
+                    return await db.Scales.AsNoTracking().FirstOrDefaultAsync(s => s.ScaleId == scaleId);
+                };
+            });
+            services.AddSingleton<IScaleReceiptPersistenceService, ScaleReceiptPersistenceService>();
+            services.AddSingleton<IScaleService, ScaleService>();
             services.AddSingleton<IApiService, ApiService>();
             return services.BuildServiceProvider();
         }
@@ -73,7 +85,14 @@ namespace EvvoDorService
             await MigrateAsync(services);
             var settings = services.GetRequiredService<ISettingsService>().LoadSettings();
             await services.GetRequiredService<IApiService>().StartAsync(settings, token);
+            services.GetRequiredService<IScaleService>().Start(settings, token);
             _log.Info($"EvvoDorService started; API on port {settings.ApiPort}.");
+        }
+
+        public static async Task StopAsync(IServiceProvider services)
+        {
+            services.GetRequiredService<IScaleService>().Stop();
+            await services.GetRequiredService<IApiService>().StopAsync();
         }
 
         private static async Task RunAsync(CancellationToken token)
@@ -88,7 +107,7 @@ namespace EvvoDorService
             {
             }
 
-            await services.GetRequiredService<IApiService>().StopAsync();
+            await StopAsync(services);
             _log.Info("EvvoDorService stopped.");
         }
 

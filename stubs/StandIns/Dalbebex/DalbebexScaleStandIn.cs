@@ -11,7 +11,7 @@ using System.Threading;
 
 namespace StandIns
 {
-    public sealed class DalbebexScaleStandIn : IDisposable
+    public sealed partial class DalbebexScaleStandIn : IDisposable
     {
         private readonly TcpListener listener;
         public readonly List<byte[]> Received = new List<byte[]>();

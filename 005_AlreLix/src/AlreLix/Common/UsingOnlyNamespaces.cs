@@ -2,7 +2,6 @@
 // MKII.Model and Paliz.Sdk.Tiam leave this list when their SDK stand-ins join the build.
 
 namespace MKII.Interface { }
-namespace MKII.Model { }
 namespace Paliz.Sdk.Tiam { }
 namespace AlreLix.Model { }
 namespace AlreLix.Services.Pos.NewMellat { }

@@ -39,7 +39,7 @@ namespace AlreLix.Services
             _scaleAccessor = scaleAccessor ?? throw new ArgumentNullException(nameof(scaleAccessor));
             _dbContextFactory = dbContextFactory ?? throw new ArgumentNullException(nameof(dbContextFactory));
             _mk2Manager = new RadingMk2WorkstationManager(scaleAccessor, receiptPersistence);
-            _legacyManager = new RadingLegacyWorkstationManager(scaleAccessor);
+            _legacyManager = ApiHelpers.ScaleApiHelper.Workstations;
             _dalbebexReceivingManager = new DalbebexReceivingManager(receiptPersistence);
             _legacyObserverRegistration = _legacyManager.RegisterObserver((scale, workstation) =>
                 receiptPersistence.AttachLegacyObserver(scale, workstation));

@@ -684,16 +684,16 @@ namespace AlreLix.Views
                     {
                         var payload = new
                         {
-                            data = new[]
+                            plus = new[]
                             {
                                 new
                                 {
-                                    item_code = 99999,
-                                    price_per_weight = 1000,
-                                    unit_name = 99999,
-                                    plu_name = "کالای تست 99999",
-                                    status = 0,
-                                    plu = "99999"
+                                    memory = 999,
+                                    prod_id = 99999,
+                                    price = 1000,
+                                    unit = 0x57,
+                                    name = "کالای تست 99999",
+                                    code = "99999"
                                 }
                             }
                         };

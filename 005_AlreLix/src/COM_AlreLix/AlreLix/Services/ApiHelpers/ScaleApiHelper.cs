@@ -21,6 +21,8 @@ namespace AlreLix.Services.ApiHelpers
         private static readonly ILog _log = LogManager.GetLogger(typeof(ScaleApiHelper));
         private static readonly WorkstationManager _workstations = new();
 
+        internal static WorkstationManager Workstations => _workstations;
+
         public static async Task HandleSalesAsync(
             HttpListenerContext context,
             HttpListenerResponse response,

@@ -1,0 +1,11 @@
+using System;
+
+namespace AlreLix.Services.Interfaces
+{
+    public interface IPosScaleListener : IDisposable
+    {
+        event EventHandler<PosScaleWeightEventArgs> WeightReceived;
+        void Start();
+        void Stop();
+    }
+}
