@@ -18,6 +18,8 @@ namespace StandIns
                 case "pasargad": return Banks.LoopbackTerminal.Run(args, 7000, port => new Banks.PasargadTerminal(port));
                 case "parsian": return Banks.LoopbackTerminal.Run(args, 8000, port => new Banks.ParsianTerminal(port));
                 case "sadad": return Banks.SadadTerminal.Run(args);
+                case "tiam-device": return Tiam.TiamDevice.Run(args);
+                case "gym-api": return Tiam.GymApi.Run(args);
 
                 default:
                     Console.Error.WriteLine("usage: StandIns <what> [arguments]; see README, section Stand-ins");

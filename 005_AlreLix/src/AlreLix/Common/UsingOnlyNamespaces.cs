@@ -3,7 +3,6 @@
 
 namespace MKII.Interface { }
 namespace MKII.Model { }
-namespace Paliz.Sdk.Tiam { }
 namespace AlreLix.Model { }
 namespace AlreLix.Services.Pos.NewMellat { }
 namespace Message { }

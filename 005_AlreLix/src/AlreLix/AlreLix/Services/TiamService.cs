@@ -1552,7 +1552,7 @@ namespace AlreLix.Services
         private static int? _timeDifferenceForUser = DefaultTimeDifference;
         private static int? _timeDifferenceForAll = DefaultTimeDifference;
         private static int _tiamPortNumber = 7789;
-        private static string _imagesAddress = string.Empty;
+        private static string _imagesAddress = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, DefaultImagesFolderName);
         private static long _fingerCount;
         private static string _basePath = string.Empty;
         private static string _accessToken;

@@ -18,8 +18,8 @@ namespace AlreLix.Models.Paliz
 
         public bool hasGate { get; set; }
 
-        public string organizationUnits { get; set; }
+        public string organizationUnits { get; set; } = string.Empty;
 
-        public string saleUnits { get; set; }
+        public string saleUnits { get; set; } = string.Empty;
     }
 }
