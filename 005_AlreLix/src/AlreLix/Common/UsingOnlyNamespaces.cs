@@ -1,8 +1,6 @@
 // Namespaces that files of the first commit name only in a `using` line and that no built file declares.
-// MKII.Model and Paliz.Sdk.Tiam leave this list when their SDK stand-ins join the build.
 
 namespace MKII.Interface { }
-namespace Paliz.Sdk.Tiam { }
 namespace AlreLix.Model { }
 namespace AlreLix.Services.Pos.NewMellat { }
 namespace Message { }
