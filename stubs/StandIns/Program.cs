@@ -22,6 +22,8 @@ namespace StandIns
                 case "radin-scale": return RadinScaleStandIn.Run(args);
                 case "mk2-scale": return Mk2ScaleStandIn.Run(args);
                 case "serial-scale": return SerialScaleStandIn.Run(args);
+                case "tiam-device": return Tiam.TiamDevice.Run(args);
+                case "gym-api": return Tiam.GymApi.Run(args);
 
                 default:
                     Console.Error.WriteLine("usage: StandIns <what> [arguments]; see README, section Stand-ins");
