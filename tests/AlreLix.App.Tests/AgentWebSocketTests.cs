@@ -34,7 +34,7 @@ namespace AlreLix.App.Tests
                 CallerIdModel = "TestDriver",
                 BarcodeScanners = { new BarcodeDeviceSettings { LogicalName = "ScannerSimulator" } }
             };
-            _server = new WebSocketServer(null, new PrinterService(new SettingsService()), null, null, new DisabledScaleService());
+            _server = new WebSocketServer(null, new PrinterService(new SettingsService()), new TiamService(), null, new DisabledScaleService());
             await _server.StartAsync(settings, _cts.Token);
             _callerId = new CallerIdService(_server);
             _callerId.Start(settings, _cts.Token);
@@ -53,12 +53,17 @@ namespace AlreLix.App.Tests
         }
 
         [Fact]
-        public async Task ScaleActionsAreAnsweredByTheDisabledScaleServiceAndUnknownOnesWithAnError()
+        public async Task ScaleAndTiamActionsAreAnsweredByTheirServicesAndUnknownOnesWithAnError()
         {
             var scale = await AskAsync(new { action = "scale.start", number = 1 });
             Assert.Equal("scale.start.result", scale.GetProperty("type").GetString());
             Assert.False(scale.GetProperty("success").GetBoolean());
             Assert.Contains("EvvoDorService", scale.GetProperty("message").GetString());
+
+            var tiam = await AskAsync(new { action = "tiam.status" });
+            Assert.Equal("tiam.status.result", tiam.GetProperty("type").GetString());
+            Assert.True(tiam.GetProperty("success").GetBoolean());
+            Assert.False(tiam.GetProperty("data").GetProperty("IsRunning").GetBoolean());
 
             var unknown = await AskAsync(new { action = "coffee.make" });
             Assert.Equal("error", unknown.GetProperty("type").GetString());
