@@ -51,7 +51,7 @@ namespace ts_client.Structures_Weight
             /// <summary>
             /// Defines the parameters to display in the display's scale refer by format AttributeName:Value 
             /// </summary>
-            private Dictionary<string, string> displayParamters;
+            private Dictionary<string, string> displayParamters = new Dictionary<string, string>();
 
             public string ProductName
             {

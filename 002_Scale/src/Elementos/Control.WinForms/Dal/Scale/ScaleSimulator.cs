@@ -13,7 +13,8 @@ using Microsoft.PointOfService;
 using Microsoft.PointOfService.BaseServiceObjects;
 using ts_client;
 using ts_client.Structures_Weight;
-using ts_client.ScaleEnums;
+using static ts_client.ScaleEnums;
+using ScaleConst = CommonData.ScaleConst;
 using PublicityManager;
 using System.IO.Ports;
 
@@ -844,7 +845,7 @@ namespace Microsoft.PointOfService.DeviceSimulators
                 {
                   textoError = CommonData.AccesoMensajes.ObtenerTraduccion("WeightBoardError");
                 }
-                else if (ret == 10)
+                else if (ret == 20)
                 {
                   textoError = CommonData.AccesoMensajes.ObtenerTraduccion("PipeError");
                 }
