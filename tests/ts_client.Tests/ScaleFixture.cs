@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using ts_client.Structures_Weight;
 
@@ -25,8 +26,21 @@ namespace ts_client.Tests
             Environment.CurrentDirectory = dir;
             ScaleConst.TS_SERVER_PATH = dir;
             Directory.CreateDirectory(Work);
+            WaitBoardServerGone();
             Client = new global::ts_client.ts_client(ScaleEnums.WORKING_MODE.NORMAL, Work, true, dir + "ts_client.dll");
             OpenResult = Client.Open(out Info);
+        }
+
+        /// <summary>A board server stopped by an earlier test is still listed until the system reaps it.</summary>
+        public static void WaitBoardServerGone()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            // a process that ends while listed throws: it counts as not gone yet
+            while (Process.GetProcesses().Any(p => { try { return p.ProcessName.Contains("TS_server"); } catch (Exception) { return true; } })
+                && watch.ElapsedMilliseconds < 10000)
+            {
+                Thread.Sleep(100);
+            }
         }
 
         public void Dispose()
