@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Threading;
 using ts_client.Structures_Weight;
 
@@ -35,9 +34,7 @@ namespace ts_client.Tests
         public static void WaitBoardServerGone()
         {
             Stopwatch watch = Stopwatch.StartNew();
-            // a process that ends while listed throws: it counts as not gone yet
-            while (Process.GetProcesses().Any(p => { try { return p.ProcessName.Contains("TS_server"); } catch (Exception) { return true; } })
-                && watch.ElapsedMilliseconds < 10000)
+            while (global::ts_client.ts_client.isTS_serverRunning() && watch.ElapsedMilliseconds < 10000)
             {
                 Thread.Sleep(100);
             }

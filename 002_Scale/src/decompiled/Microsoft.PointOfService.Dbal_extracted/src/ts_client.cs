@@ -484,9 +484,12 @@ namespace ts_client
 				System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcesses();
 				foreach (System.Diagnostics.Process process in processes)
 				{
-					if (process.ProcessName.Contains("TS_server"))
+					string processName;
+					try { processName = process.ProcessName; }
+					catch (System.InvalidOperationException) { continue; } // ended after the list was taken
+					if (processName.Contains("TS_server"))
 					{
-						SimpleLogger.Logger.Trace("Process: " + process.ProcessName + " ID: " + process.Id);
+						SimpleLogger.Logger.Trace("Process: " + processName + " ID: " + process.Id);
 						result = true;
 						break;
 					}
