@@ -1,20 +1,10 @@
-// Stand-in for the scanner part of Microsoft POS for .NET (PosExplorer, DeviceInfo, Scanner, ControlState, DataEventArgs).
-// No service objects are installed here: PosExplorer knows one simulated scanner, "ScannerSimulator" (Scanner.Simulator),
-// whose scans are handed in with Scanner.Simulator.SimulateScan and reach the application through DataEvent, as a real
-// scanner's would.
+// Stand-in for the scanner part of Microsoft POS for .NET (Scanner, DataEventArgs, DataEventHandler), with one simulated
+// scanner service object, "ScannerSimulator", that PosExplorer finds like any other. Scans are handed in with
+// ScannerSimulator.Current.SimulateScan and reach the application through DataEvent, as a real scanner's would.
 using System;
-using System.Collections.Generic;
 
 namespace Microsoft.PointOfService
 {
-    public enum ControlState
-    {
-        Closed,
-        Idle,
-        Busy,
-        Error
-    }
-
     public class DataEventArgs : EventArgs
     {
         public DataEventArgs(int status)
@@ -27,69 +17,43 @@ namespace Microsoft.PointOfService
 
     public delegate void DataEventHandler(object sender, DataEventArgs e);
 
-    public class DeviceInfo
+    public abstract class Scanner : PosCommon
     {
-        public DeviceInfo(string type, string serviceObjectName)
-        {
-            Type = type;
-            ServiceObjectName = serviceObjectName;
-        }
+        public abstract event DataEventHandler DataEvent;
 
-        public string Type { get; }
+        public abstract bool DataEventEnabled { get; set; }
 
-        public string ServiceObjectName { get; }
+        public abstract byte[] ScanData { get; }
     }
 
-    public class PosExplorer
+    [ServiceObject("Scanner", "ScannerSimulator", "Simulated barcode scanner", 1, 14)]
+    public class ScannerSimulator : Scanner
     {
-        private static readonly DeviceInfo SimulatedScanner = new DeviceInfo("Scanner", "ScannerSimulator");
-
-        public IList<DeviceInfo> GetDevices(string type)
+        public ScannerSimulator()
         {
-            return string.Equals(type, SimulatedScanner.Type, StringComparison.OrdinalIgnoreCase)
-                ? new List<DeviceInfo> { SimulatedScanner }
-                : new List<DeviceInfo>();
+            Current = this;
         }
 
-        public object CreateInstance(DeviceInfo device)
-        {
-            if (device == null || device.Type != "Scanner")
-            {
-                throw new ArgumentException("Unknown device.", nameof(device));
-            }
+        /// <summary>The scanner PosExplorer created last.</summary>
+        public static ScannerSimulator Current { get; private set; }
 
-            return Scanner.Simulator;
-        }
-    }
+        public override event DataEventHandler DataEvent;
 
-    public class Scanner
-    {
-        /// <summary>The one simulated device that PosExplorer hands out.</summary>
-        public static Scanner Simulator { get; } = new Scanner();
+        public override event DirectIOEventHandler DirectIOEvent { add { } remove { } }
 
-        public event DataEventHandler DataEvent;
+        public override event DeviceErrorEventHandler ErrorEvent { add { } remove { } }
 
-        public ControlState State { get; private set; } = ControlState.Closed;
+        public override bool DataEventEnabled { get; set; }
 
-        public bool Claimed { get; private set; }
+        public override byte[] ScanData => scanData;
 
-        public bool DeviceEnabled { get; set; }
+        public override string CheckHealthText => "OK";
 
-        public bool DataEventEnabled { get; set; }
+        private byte[] scanData;
 
-        public byte[] ScanData { get; private set; }
+        public override string CheckHealth(HealthCheckLevel level) => CheckHealthText;
 
-        public void Open() => State = ControlState.Idle;
-
-        public void Claim(int timeout) => Claimed = State != ControlState.Closed;
-
-        public void Release() => Claimed = false;
-
-        public void Close()
-        {
-            Claimed = false;
-            State = ControlState.Closed;
-        }
+        public override DirectIOData DirectIO(int command, int data, object obj) => new DirectIOData(data, obj);
 
         /// <summary>Delivers a scan as the device would: only when claimed, enabled and data events are on.</summary>
         public bool SimulateScan(byte[] data)
@@ -99,7 +63,7 @@ namespace Microsoft.PointOfService
                 return false;
             }
 
-            ScanData = data;
+            scanData = data;
             DataEventEnabled = false;
             DataEvent?.Invoke(this, new DataEventArgs(0));
             return true;

@@ -73,11 +73,11 @@ namespace AlreLix.App.Tests
         [Fact]
         public async Task ScannedBarcodeIsPushedToThePage()
         {
-            Assert.True(Scanner.Simulator.SimulateScan(Encoding.UTF8.GetBytes("6261234567890")));
+            Assert.True(ScannerSimulator.Current.SimulateScan(Encoding.UTF8.GetBytes("6261234567890")));
 
             var push = await ReceiveAsync(m => m.TryGetProperty("type", out var type) && type.GetString() == "barcode");
             Assert.Equal("6261234567890", push.GetProperty("value").GetString());
-            Assert.True(Scanner.Simulator.DataEventEnabled);
+            Assert.True(ScannerSimulator.Current.DataEventEnabled);
         }
 
         [Fact]

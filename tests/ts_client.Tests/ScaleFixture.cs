@@ -25,8 +25,19 @@ namespace ts_client.Tests
             Environment.CurrentDirectory = dir;
             ScaleConst.TS_SERVER_PATH = dir;
             Directory.CreateDirectory(Work);
+            WaitBoardServerGone();
             Client = new global::ts_client.ts_client(ScaleEnums.WORKING_MODE.NORMAL, Work, true, dir + "ts_client.dll");
             OpenResult = Client.Open(out Info);
+        }
+
+        /// <summary>A board server stopped by an earlier test is still listed until the system reaps it.</summary>
+        public static void WaitBoardServerGone()
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (global::ts_client.ts_client.isTS_serverRunning() && watch.ElapsedMilliseconds < 10000)
+            {
+                Thread.Sleep(100);
+            }
         }
 
         public void Dispose()
