@@ -9,6 +9,7 @@
 #include <stdlib.h>
 #include <string.h>
 #include <unistd.h>
+#include <poll.h>
 #include <arpa/inet.h>
 #include <sys/socket.h>
 #include <sys/time.h>
@@ -29,6 +30,19 @@ static void append(char *dst, size_t cap, const char *text)
     snprintf(dst + n, cap - n, "%s%s", n ? "; " : "", text);
 }
 
+/* connect, send y recv con SO_SNDTIMEO/SO_RCVTIMEO no se reanudan tras una señal: fallan con EINTR. Bajo Mono el
+   recolector interrumpe así al hilo que llama; la conexión sigue en curso y se espera a que termine. */
+static int connect_finished(int fd)
+{
+    struct pollfd p = { fd, POLLOUT, 0 };
+    int e = ETIMEDOUT;
+    socklen_t l = sizeof e;
+    while (poll(&p, 1, TIMEOUT * 1000) < 0 && errno == EINTR) { }
+    if (p.revents) getsockopt(fd, SOL_SOCKET, SO_ERROR, &e, &l);
+    errno = e;
+    return e ? -1 : 0;
+}
+
 /* Envía len bytes a la báscula; devuelve los bytes enviados y deja en err el texto del error ("" si fue bien). */
 static int send_to_scale(const DScale *s, const char *data, int len, char *err, size_t errlen)
 {
@@ -36,6 +50,7 @@ static int send_to_scale(const DScale *s, const char *data, int len, char *err, 
     struct timeval tv = { TIMEOUT, 0 };
     char buf[256];
     int fd, sent = 0;
+    ssize_t n;
     const char *ip = s->IpAddress ? s->IpAddress : "";
 
     *err = 0;
@@ -48,18 +63,19 @@ static int send_to_scale(const DScale *s, const char *data, int len, char *err, 
     fd = socket(AF_INET, SOCK_STREAM, 0);
     setsockopt(fd, SOL_SOCKET, SO_SNDTIMEO, &tv, sizeof tv); /* en Linux también limita connect */
     setsockopt(fd, SOL_SOCKET, SO_RCVTIMEO, &tv, sizeof tv);
-    if (connect(fd, (struct sockaddr *)&a, sizeof a) != 0) {
+    if (connect(fd, (struct sockaddr *)&a, sizeof a) != 0 && (errno != EINTR || connect_finished(fd) != 0)) {
         snprintf(err, errlen, "%s %s:%d", errno == EINPROGRESS || errno == EAGAIN || errno == ETIMEDOUT ? "-10.Connection timeout" : "-11.Connection error", ip, s->txPort);
         close(fd);
         return 0;
     }
     while (sent < len) {
-        ssize_t n = send(fd, data + sent, (size_t)(len - sent), MSG_NOSIGNAL);
+        n = send(fd, data + sent, (size_t)(len - sent), MSG_NOSIGNAL);
+        if (n < 0 && errno == EINTR) continue;
         if (n <= 0) break;
         sent += (int)n;
     }
     shutdown(fd, SHUT_WR);
-    while (recv(fd, buf, sizeof buf, 0) > 0) { } /* la báscula cierra cuando lo ha recibido todo */
+    while ((n = recv(fd, buf, sizeof buf, 0)) > 0 || (n < 0 && errno == EINTR)) { } /* la báscula cierra cuando lo ha recibido todo */
     close(fd);
     if (sent < len) snprintf(err, errlen, "-4.Network error %s:%d", ip, s->txPort);
     return sent;
