@@ -128,12 +128,13 @@ namespace AlreLix.Sadad.Tests
         }
 
         [Fact]
-        public async Task SearchByRrnFindsTheSale()
+        public void SearchByRrnFindsTheSale()
         {
             using var device = new SadadTerminal();
             using var pcPos = Connect(device, "64000");
-            var sale = await SaleAsync(pcPos);
-            await SaleAsync(Connect(device, "3000"));
+            // the busy flag (kept per IP) clears only after OnSaleResult has fired: the sync sale returns once it is clear
+            var sale = pcPos.SyncSaleTransaction();
+            Connect(device, "3000").SyncSaleTransaction();
 
             pcPos.SetSearchParam(new Dictionary<SearchParam, string> { [SearchParam.Rrn] = sale.Rrn });
             var found = pcPos.SyncSearch();
@@ -153,7 +154,8 @@ namespace AlreLix.Sadad.Tests
             using var device = new SadadTerminal();
             _ = device.AnnounceAsync(udpPort);
 
-            var devices = new PcPosDiscovery().SearchPcPosByTerminalId(udpPort, 1500, device.TerminalId, PcPosOperationMode.Sync);
+            // listens this long, whatever it finds: long enough for an announcement (every 0.5 s) on a loaded machine
+            var devices = new PcPosDiscovery().SearchPcPosByTerminalId(udpPort, 5000, device.TerminalId, PcPosOperationMode.Sync);
 
             var found = Assert.Single(devices);
             Assert.Equal("127.0.0.1", found.IpAddress);

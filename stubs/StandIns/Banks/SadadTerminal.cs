@@ -114,7 +114,7 @@ namespace StandIns.Banks
             if (request.GetValueOrDefault(MessageType) == "0200")
             {
                 Write(stream, Ack);
-                Thread.Sleep(CardDelayMs);
+                stop.Token.WaitHandle.WaitOne(CardDelayMs);
                 var now = DateTime.Now;
                 var calendar = new PersianCalendar();
                 var sale = new Dictionary<string, string>
@@ -124,11 +124,11 @@ namespace StandIns.Banks
                     ["order"] = request.GetValueOrDefault(OrderId) ?? "", ["date"] = now.ToString("yyyyMMdd"), ["time"] = now.ToString("HHmmss")
                 };
                 var dateTime = new string(new[] { calendar.GetYear(now), calendar.GetMonth(now), calendar.GetDayOfMonth(now), now.Hour, now.Minute, now.Second, 0, 0 }.Select(v => (char)v).ToArray());
+                if (sale["code"] == "00")
+                    lock (sales) sales.Add(sale); // before the answer, so that a search right after it finds the sale
                 Write(stream, Response, Encoding.Unicode.GetBytes(Fixed(sale["code"], 4) + Fixed(sale["amount"], 13) + Fixed(Pan, 17)
                     + Fixed(request.GetValueOrDefault(ProcessingCode), 7) + Fixed(sale["trace"], 7) + Fixed("", 6) + dateTime + Fixed(sale["rrn"], 13)
                     + Fixed(sale["approval"], 7) + Fixed(TerminalId, 9) + Fixed(MerchantId, 16) + Fixed("", 30)));
-                if (sale["code"] == "00")
-                    lock (sales) sales.Add(sale);
             }
             else if (request.GetValueOrDefault(FunctionCode) == "0015")
             {
