@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Reflection;
 using System.Threading.Tasks;
 using AlreLix.PCPOS.AsanPardakht;
 using StandIns.Banks;
@@ -65,7 +66,11 @@ namespace AlreLix.PcPos.Tests
         {
             using var terminal = new AsanPardakhtTerminal { Delay = TimeSpan.FromSeconds(30) };
             var (pos, handler) = Pay(terminal, "5000");
-            await Task.Delay(1000);
+            // Stop closes only the sockets the PC already holds: wait until it holds the terminal's connection back
+            var executor = typeof(PCPos).GetField("_executor", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(pos);
+            var answer = executor.GetType().GetField("_receiveSocket", BindingFlags.NonPublic | BindingFlags.Instance);
+            for (var i = 0; i < 200 && answer.GetValue(executor) == null; i++)
+                await Task.Delay(50);
             var watch = Stopwatch.StartNew();
             pos.Stop();
 
