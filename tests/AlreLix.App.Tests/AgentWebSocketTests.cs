@@ -10,6 +10,7 @@ using AlreLix.Models;
 using AlreLix.Services;
 using CallerIdTestDriver;
 using Microsoft.PointOfService;
+using AlreLix.Core.Tests;
 using Xunit;
 
 namespace AlreLix.App.Tests
@@ -29,7 +30,7 @@ namespace AlreLix.App.Tests
             var settings = new AgentSettings
             {
                 WebSocketIp = "127.0.0.1",
-                WebSocketPort = FreePort(),
+                WebSocketPort = LoopbackPort.Free(),
                 CallerIdDriverPath = typeof(CallerIdProcessor).Assembly.Location,
                 CallerIdModel = "TestDriver",
                 BarcodeScanners = { new BarcodeDeviceSettings { LogicalName = "ScannerSimulator" } }
@@ -121,14 +122,5 @@ namespace AlreLix.App.Tests
         }
 
         private static CancellationToken Timeout() => new CancellationTokenSource(TimeSpan.FromSeconds(15)).Token;
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
     }
 }

@@ -40,7 +40,7 @@ namespace AlreLix.Core.Tests
 
         public static async Task<ApiHost> StartAsync(string bearerKey = "")
         {
-            var host = new ApiHost(new AgentSettings { WebSocketIp = "127.0.0.1", ApiPort = FreePort(), ApiBearerKey = bearerKey });
+            var host = new ApiHost(new AgentSettings { WebSocketIp = "127.0.0.1", ApiPort = LoopbackPort.Free(), ApiBearerKey = bearerKey });
             await EvvoDorService.Program.StartAsync(host.Services, host._cts.Token);
             return host;
         }
@@ -66,15 +66,6 @@ namespace AlreLix.Core.Tests
             await Services.DisposeAsync();
             Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             Directory.Delete(DataDirectory, true);
-        }
-
-        public static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 

@@ -200,7 +200,7 @@ namespace AlreLix.Scales.Tests
             var dalbebexId = FreeScaleId();
             await AddScaleAsync(host, dalbebexId, ScaleModel.DalbebexM525, 1);
             var radinId = FreeScaleId();
-            await AddScaleAsync(host, radinId, ScaleModel.Radin6700, ApiHost.FreePort());
+            await AddScaleAsync(host, radinId, ScaleModel.Radin6700, LoopbackPort.Free());
             var plu = new { plus = new[] { new { memory = 1, name = "Cheese", price = 250000, prod_id = 1001, unit = 0x57 } } };
 
             var (status, _) = await host.SendAsync(HttpMethod.Post, $"/api/workstations/{dalbebexId}/plu/all-simple", plu);
@@ -215,7 +215,7 @@ namespace AlreLix.Scales.Tests
         public async Task Mk2ManagerSendsPlusAndPingsAndItsReceiptsAreStored()
         {
             await using var host = await ApiHost.StartAsync();
-            var pcPort = ApiHost.FreePort();
+            var pcPort = LoopbackPort.Free();
             NetworkManager.Init(pcPort); // the agent's MK2 server, on a free port instead of 3000
             var no = FreeScaleId();
             using var scale = new Mk2ScaleStandIn(no, pcPort);
@@ -246,7 +246,7 @@ namespace AlreLix.Scales.Tests
             var settings = new AgentSettings
             {
                 WebSocketIp = "127.0.0.1",
-                WebSocketPort = ApiHost.FreePort(),
+                WebSocketPort = LoopbackPort.Free(),
                 PosScale = new PosScaleSettings { Model = PosScaleType.SadrKara, ComPort = scale.PortName, BaudRate = 9600 }
             };
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));

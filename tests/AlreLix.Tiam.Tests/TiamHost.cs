@@ -15,6 +15,7 @@ using AlreLix.Models;
 using AlreLix.Models.Paliz;
 using AlreLix.Services;
 using StandIns.Tiam;
+using AlreLix.Core.Tests;
 using Xunit;
 
 namespace AlreLix.Tiam.Tests
@@ -50,17 +51,17 @@ namespace AlreLix.Tiam.Tests
                 db.SaveChanges();
             }
 
-            var gymPort = FreePort();
+            var gymPort = LoopbackPort.Free();
             Gym = new GymApi(gymPort, "cgym", "admin", "admin", images, 5, "TIAM-1", "TIAM-2");
             var config = File.ReadAllText(Path.Combine(BaseDirectory, "AlreLix.App.config")).Replace("http://127.0.0.1:8081", "http://127.0.0.1:" + gymPort);
             File.WriteAllText(ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None).FilePath, config);
             ConfigurationManager.RefreshSection("appSettings");
 
-            var settings = new AgentSettings { WebSocketIp = "127.0.0.1", WebSocketPort = FreePort() };
+            var settings = new AgentSettings { WebSocketIp = "127.0.0.1", WebSocketPort = LoopbackPort.Free() };
             await new WebSocketServer(null, null, new TiamService(), null, null).StartAsync(settings, _cts.Token);
             await _socket.ConnectAsync(new Uri($"ws://127.0.0.1:{settings.WebSocketPort}/"), _cts.Token);
 
-            var tiamPort = FreePort();
+            var tiamPort = LoopbackPort.Free();
             Started = await AskAsync(new { action = "tiam.startserver", port = tiamPort });
             Device1 = await ConnectAsync(tiamPort, "TIAM-1", 1);
             Device2 = await ConnectAsync(tiamPort, "TIAM-2", 2);
@@ -109,15 +110,6 @@ namespace AlreLix.Tiam.Tests
             {
                 Directory.Delete(Path.Combine(BaseDirectory, "_CGymImages"), true);
             }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
     }
 }
