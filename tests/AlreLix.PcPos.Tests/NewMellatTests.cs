@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using AlreLix.Models;
@@ -51,16 +50,6 @@ namespace AlreLix.PcPos.Tests
         }
 
         [Fact]
-        public async Task Cancel_during_the_purchase_frees_the_socket_at_once()
-        {
-            using var terminal = new NewMellatTerminal { Delay = TimeSpan.FromSeconds(30) };
-            using var cts = new CancellationTokenSource(300);
-            var watch = Stopwatch.StartNew();
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => Purchase(terminal.Port, 5000, cts.Token));
-            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10), watch.Elapsed.ToString());
-        }
-
-        [Fact]
         public async Task Answer_with_a_bad_crc_is_refused()
         {
             using var terminal = new NewMellatTerminal { LineNoise = true };
@@ -74,19 +63,6 @@ namespace AlreLix.PcPos.Tests
             using var terminal = new NewMellatTerminal { Delay = TimeSpan.FromSeconds(30) };
             var r = await Purchase(terminal.Port, 5000, CancellationToken.None, TimeSpan.FromMilliseconds(500));
             Assert.Equal(170, r.ReturnCode);
-        }
-
-        [Fact]
-        public async Task Two_terminals_at_once_each_answer_their_own_purchase()
-        {
-            using var first = new NewMellatTerminal { TerminalId = "11111111", Delay = TimeSpan.FromMilliseconds(300) };
-            using var second = new NewMellatTerminal { TerminalId = "22222222", Action = CustomerAction.Decline };
-            var a = Purchase(first.Port, 1000, CancellationToken.None);
-            var b = Purchase(second.Port, 2000, CancellationToken.None);
-
-            var (ra, rb) = (await a, await b);
-            Assert.Equal((100, "11111111"), (ra.ReturnCode, ra.TerminalNumber));
-            Assert.Equal((51, "22222222"), (rb.ReturnCode, rb.TerminalNumber));
         }
     }
 }

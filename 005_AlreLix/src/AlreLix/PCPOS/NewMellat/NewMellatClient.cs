@@ -18,15 +18,19 @@ namespace AlreLix.PCPOS.NewMellat
         private readonly int _port;
         private readonly TimeSpan _timeout;
         private readonly WinConnection _conn;
-        // The library keeps the connection settings and the socket in static fields: one purchase at a time.
-        private static readonly object Gate = new object();
 
         public NewMellatClient(string host, int port, TimeSpan? timeout = null)
         {
             _host = host;
             _port = port;
             _timeout = timeout ?? TimeSpan.FromMinutes(3);
-            _conn = new WinConnection();
+            _conn = new WinConnection
+            {
+                CommunicationType = "TCP/IP",
+                POS_IP = host,
+                POS_PORTtcp = port,
+                POSPC_TCPCOMMU_SocketRecTimeout = (int)_timeout.TotalMilliseconds,
+            };
         }
 
         /// <summary>
@@ -46,33 +50,21 @@ namespace AlreLix.PCPOS.NewMellat
         {
             return Task.Run(() =>
             {
-                lock (Gate)
-                {
-                    token.ThrowIfCancellationRequested();
+                token.ThrowIfCancellationRequested();
 
-                    _conn.CommunicationType = "TCP/IP";
-                    _conn.POS_IP = _host;
-                    _conn.POS_PORTtcp = _port;
-                    _conn.POSPC_TCPCOMMU_SocketRecTimeout = (int)_timeout.TotalMilliseconds;
-                    var t = new WinTransaction(_conn);
-                    var amountStr = ((long)Math.Round(amount, 0)).ToString(CultureInfo.InvariantCulture);
+                var t = new WinTransaction(_conn);
+                var amountStr = ((long)Math.Round(amount, 0)).ToString(CultureInfo.InvariantCulture);
 
-                    WinResult r;
-                    using (token.Register(() => synchronousClient.ShutDown()))
-                    {
-                        r = t.Debits_Goods_And_Service(
-                            requestId ?? "1",
-                            pcId ?? "1",
-                            amountStr,
-                            payerId ?? "",
-                            merchantMessage ?? "",
-                            additionalData ?? "",
-                            true);
-                    }
-                    token.ThrowIfCancellationRequested();
+                var r = t.Debits_Goods_And_Service(
+                    requestId ?? "1",
+                    pcId ?? "1",
+                    amountStr,
+                    payerId ?? "",
+                    merchantMessage ?? "",
+                    additionalData ?? "",
+                    true);
 
-                    return NewMellatResponse.FromResult(r);
-                }
+                return NewMellatResponse.FromResult(r);
             }, token);
         }
 
