@@ -240,6 +240,32 @@ namespace AlreLix.Scales.Tests
         }
 
         [Fact]
+        public async Task WorkstationCommandsToAnMk2ScaleReachItsOwnPort()
+        {
+            await using var host = await ApiHost.StartAsync();
+            var pcPort = LoopbackPort.Free();
+            NetworkManager.Init(pcPort);
+            var scaleId = FreeScaleId();
+            try
+            {
+                using var scale = new Mk2ScaleStandIn(scaleId + 1, pcPort, 0);
+                await AddScaleAsync(host, scaleId, ScaleModel.RadinMk2, scale.Workstation.Port);
+                var plus = new { plus = new[] { new { memory = 1, name = "Cheese", code = "1001", price = 250000, prod_id = 1001, unit = 0x57 } } };
+
+                var (status, _) = await host.SendAsync(HttpMethod.Post, $"/api/workstations/{scaleId}/plu/all-simple", plus);
+                Assert.Equal(HttpStatusCode.OK, status);
+                var sent = scale.Workstation.Commands.Single(c => c.GetProperty("cmd").GetString() == "SendPluAll").GetProperty("args");
+                Assert.Equal("Cheese", sent[0].GetProperty("name").GetString());
+                var (pingStatus, ping) = await host.SendAsync(HttpMethod.Post, $"/api/workstations/{scaleId}/ping");
+                Assert.Equal((HttpStatusCode.OK, scaleId + 1), (pingStatus, Int(ping, "workstationNumber")));
+            }
+            finally
+            {
+                NetworkManager.Stop();
+            }
+        }
+
+        [Fact]
         public async Task CounterScaleWeightIsPushedAsPosScaleWeight()
         {
             using var scale = new SerialScaleStandIn("SadrKara", 1.245m);

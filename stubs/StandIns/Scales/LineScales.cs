@@ -1,6 +1,7 @@
 // Stand-ins for the Radin 6700 and MK2 scales, speaking the JSON-line protocol of the SDK stand-ins stubs/Radin6700 and
 // stubs/MKII: each command line is recorded and answered; the sales typed on the console go to the PC as invoice events
-// (Radin 6700: while reading is on; MK2: at once). The Radin 6700 listens; the MK2 connects to the PC and says hello.
+// (Radin 6700: while reading is on; MK2: at once). The Radin 6700 listens; the MK2 connects to the PC and says hello,
+// and, given a port of its own, also listens there for the workstation commands the PC sends it through the Radin 6700 SDK.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -91,9 +92,11 @@ namespace StandIns
     public sealed class RadinScaleStandIn : LineScale
     {
         private readonly TcpListener _listener;
+        private readonly int? _workstationNo;
 
-        public RadinScaleStandIn(IPAddress address, int port) : base("null_ok", false)
+        public RadinScaleStandIn(IPAddress address, int port, int? workstationNo = null) : base("null_ok", false)
         {
+            _workstationNo = workstationNo;
             _listener = new TcpListener(address, port);
             _listener.Start();
             new Thread(() =>
@@ -115,7 +118,7 @@ namespace StandIns
         public override void Dispose() => _listener.Stop();
 
         protected override object Output(string command, JsonElement message) =>
-            command == "SendPing" ? new { workstationNumber = message.GetProperty("scaleId").GetInt32() } : null;
+            command == "SendPing" ? new { workstationNumber = _workstationNo ?? message.GetProperty("scaleId").GetInt32() } : null;
 
         // dotnet run --project stubs/StandIns -- radin-scale [port, default 8899] [address, default 127.0.0.1]
         public static int Run(string[] args)
@@ -132,9 +135,13 @@ namespace StandIns
         private readonly TcpClient _client = new TcpClient();
         private readonly int _workstationNo;
 
+        // The workstation commands (ping, PLUs, …) received on the scale's own port, when it has one.
+        public readonly RadinScaleStandIn Workstation;
+
         // Connects to the PC (tries for up to a minute, the PC's server may start later) and serves it on a thread.
-        public Mk2ScaleStandIn(int workstationNo, int pcPort) : base("OK", true)
+        public Mk2ScaleStandIn(int workstationNo, int pcPort, int? commandPort = null) : base("OK", true)
         {
+            if (commandPort != null) Workstation = new RadinScaleStandIn(IPAddress.Loopback, commandPort.Value, workstationNo);
             _workstationNo = workstationNo;
             for (var tries = 0; !_client.Connected; tries++)
             {
@@ -145,15 +152,25 @@ namespace StandIns
             new Thread(() => Serve(_client, JsonSerializer.Serialize(new { @event = "hello", workstationNo }))) { IsBackground = true }.Start();
         }
 
-        public override void Dispose() => _client.Dispose();
+        public override void Dispose()
+        {
+            _client.Dispose();
+            Workstation?.Dispose();
+        }
 
         protected override object Output(string command, JsonElement message) =>
             command == "Ping" ? new { workstationNo = _workstationNo } : null;
 
-        // dotnet run --project stubs/StandIns -- mk2-scale [workstation number, default 1] [PC port, default 3000]
+        // dotnet run --project stubs/StandIns -- mk2-scale [workstation number, default 1] [PC port, default 3000] [own port]
         public static int Run(string[] args)
         {
-            var scale = new Mk2ScaleStandIn(args.Length > 1 ? int.Parse(args[1]) : 1, args.Length > 2 ? int.Parse(args[2]) : 3000) { Log = Console.WriteLine };
+            var scale = new Mk2ScaleStandIn(args.Length > 1 ? int.Parse(args[1]) : 1, args.Length > 2 ? int.Parse(args[2]) : 3000, args.Length > 3 ? int.Parse(args[3]) : null) { Log = Console.WriteLine };
+            if (scale.Workstation != null)
+            {
+                scale.Workstation.Log = Console.WriteLine;
+                Console.WriteLine($"MK2 scale stand-in listening for workstation commands on 127.0.0.1:{scale.Workstation.Port}");
+            }
+
             Console.WriteLine("MK2 scale stand-in connected to the PC");
             Sale.ReadConsole(scale.Sell);
             return 0;
