@@ -18,8 +18,8 @@ namespace AlreLix.PcPos.Tests
             public void OnTransactionDone(TransactionResult result) => Done.TrySetResult(result);
             public void OnFinish(string message)
             {
+                Done.TrySetException(new InvalidOperationException(message)); // before Finished, which the tests await
                 Finished.TrySetResult(message);
-                Done.TrySetException(new InvalidOperationException(message));
             }
         }
 
