@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -108,6 +109,51 @@ namespace RentaRa.Tests
             }
             Assert.Equal(new byte[] { 13, 10 }, bytes.Skip(bytes.Length - 2).ToArray());
             Assert.Contains("00AI00000003000003", Encoding.ASCII.GetString(bytes));
+        }
+
+        [Fact]
+        public void ImageFileGenerator_WritesTheBytesOfImageFileGeneratorBytes()
+        {
+            // 200x150 = C8 00, 96 00; red F800, white FFFF
+            string image = Png("4.png", 200, 150);
+            string text = Path.Combine(root, "registers.txt");
+            string bin = Path.Combine(root, "registers.bin");
+            Encoding ansi = Encoding.GetEncoding(CultureInfo.CurrentCulture.TextInfo.ANSICodePage);
+
+            Assert.True(ImagePalletized.ImageFileGenerator(0, 1, 4, image, text, 0, 0, 0));
+            Assert.True(ImagePalletized.ImageFileGeneratorBytes(0, 1, 4, image, bin, 0, 0, 0));
+
+            byte[] written = ansi.GetBytes(File.ReadAllText(text, ansi));
+            byte[] bytes = File.ReadAllBytes(bin);
+            Assert.Equal(new byte[] { 0xC8, 0, 0, 0, 0x96, 0, 0, 0 }, bytes.Skip(12).Take(8).ToArray());
+            Assert.Contains(bytes.Skip(20).Take(500), b => b >= 0x80);
+            // two lines of 520 bytes (header, size, palette): the text form ends them with Environment.NewLine, the byte form with CR LF
+            Assert.Equal(bytes.Take(520), written.Take(520));
+            Assert.Equal(bytes.Skip(522).Take(520), written.Skip(520 + Environment.NewLine.Length).Take(520));
+        }
+
+        [Fact]
+        public void ObtenerBitmapPaleta_GivesAStrip3PixelsAColourAnd40High()
+        {
+            Color[] colours = { Color.FromArgb(248, 0, 0), Color.FromArgb(0, 252, 0), Color.FromArgb(0, 0, 248), Color.FromArgb(248, 252, 248) };
+            using (Bitmap indexed = new Bitmap(8, 8, PixelFormat.Format8bppIndexed))
+            {
+                ColorPalette palette = indexed.Palette;
+                for (int i = 0; i < colours.Length; i++) palette.Entries[i] = colours[i];
+                indexed.Palette = palette;
+                ImagePalletized image = new ImagePalletized(indexed);
+                image.ConvertToIndexedImage(800, 480);
+
+                Bitmap strip = image.ObtenerBitmapPaleta(3 * 255, 40);
+
+                // 255 colours: the last of the 256 is kept for transparency
+                Assert.Equal(new Size(3 * 255, 40), strip.Size);
+                for (int x = 0; x < 3 * colours.Length; x++)
+                {
+                    Assert.Equal(colours[x / 3].ToArgb(), strip.GetPixel(x, 0).ToArgb());
+                    Assert.Equal(colours[x / 3].ToArgb(), strip.GetPixel(x, 39).ToArgb());
+                }
+            }
         }
 
         [Theory]

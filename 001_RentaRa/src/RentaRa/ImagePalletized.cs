@@ -490,7 +490,7 @@ namespace RentaRa
         private static Bitmap ObtenerBmpPaleta(List<ushort> colores, int ancho, int alto)
         {
             int anchoColor = 3;
-            Bitmap nuevo = new Bitmap(anchoColor * colores.Count, 40, PixelFormat.Format16bppRgb565);
+            Bitmap nuevo = new Bitmap(anchoColor * colores.Count, 40, PixelFormat.Format24bppRgb);
             Graphics g = Graphics.FromImage(nuevo);
             for (int i = 0; i < colores.Count; i++)
             {
@@ -865,8 +865,8 @@ namespace RentaRa
             anchoConCeros = anchoConCeros.Insert(0, new string('0', 4 - anchoConCeros.Length));
             byte[] altoBytes1 = new byte[1] { byte.Parse(anchoConCeros[2].ToString() + anchoConCeros[3].ToString(), System.Globalization.NumberStyles.HexNumber) };
             byte[] altoBytes2 = new byte[1] { byte.Parse(anchoConCeros[0].ToString() + anchoConCeros[1].ToString(), System.Globalization.NumberStyles.HexNumber) };
-            sb.Append(Encoding.Default.GetString(altoBytes1));
-            sb.Append(Encoding.Default.GetString(altoBytes2));
+            sb.Append(Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(altoBytes1));
+            sb.Append(Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(altoBytes2));
             sb.Append('\0');
             sb.Append('\0');
             int alto = this.bmpPaletizado.Height;
@@ -874,8 +874,8 @@ namespace RentaRa
             altoConCeros = altoConCeros.Insert(0, new string('0', 4 - altoConCeros.Length));
             byte[] anchoBytes1 = new byte[1] { byte.Parse(altoConCeros[2].ToString() + altoConCeros[3].ToString(), System.Globalization.NumberStyles.HexNumber) };
             byte[] anchoBytes2 = new byte[1] { byte.Parse(altoConCeros[0].ToString() + altoConCeros[1].ToString(), System.Globalization.NumberStyles.HexNumber) };
-            sb.Append(Encoding.Default.GetString(anchoBytes1));
-            sb.Append(Encoding.Default.GetString(anchoBytes2));
+            sb.Append(Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(anchoBytes1));
+            sb.Append(Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(anchoBytes2));
             sb.Append('\0');
             sb.Append('\0');
             int contCaracteres = 8;
@@ -890,8 +890,8 @@ namespace RentaRa
                 codigoH = codigoH.Insert(0, new string('0', 4 - codigoH.Length));
                 byte[] byte1 = new byte[1] { byte.Parse(codigoH[2].ToString() + codigoH[3].ToString(), System.Globalization.NumberStyles.HexNumber) };
                 byte[] byte2 = new byte[1] { byte.Parse(codigoH[0].ToString() + codigoH[1].ToString(), System.Globalization.NumberStyles.HexNumber) };
-                string strByte1 = Encoding.Default.GetString(byte1);
-                string strByte2 = Encoding.Default.GetString(byte2);
+                string strByte1 = Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(byte1);
+                string strByte2 = Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(byte2);
                 if (contPaleta == 129)
                 {
                     sb.Append(strByte1);
@@ -1033,8 +1033,8 @@ namespace RentaRa
             anchoConCeros = anchoConCeros.Insert(0, new string('0', 4 - anchoConCeros.Length));
             byte[] altoBytes1 = new byte[1] { byte.Parse(anchoConCeros[2].ToString() + anchoConCeros[3].ToString(), System.Globalization.NumberStyles.HexNumber) };
             byte[] altoBytes2 = new byte[1] { byte.Parse(anchoConCeros[0].ToString() + anchoConCeros[1].ToString(), System.Globalization.NumberStyles.HexNumber) };
-            sb.Append(Encoding.Default.GetString(altoBytes1));
-            sb.Append(Encoding.Default.GetString(altoBytes2));
+            sb.Append(Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(altoBytes1));
+            sb.Append(Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(altoBytes2));
             sb.Append('\0');
             sb.Append('\0');
             int alto = bmpPaletizado.Height;
@@ -1042,8 +1042,8 @@ namespace RentaRa
             altoConCeros = altoConCeros.Insert(0, new string('0', 4 - altoConCeros.Length));
             byte[] anchoBytes1 = new byte[1] { byte.Parse(altoConCeros[2].ToString() + altoConCeros[3].ToString(), System.Globalization.NumberStyles.HexNumber) };
             byte[] anchoBytes2 = new byte[1] { byte.Parse(altoConCeros[0].ToString() + altoConCeros[1].ToString(), System.Globalization.NumberStyles.HexNumber) };
-            sb.Append(Encoding.Default.GetString(anchoBytes1));
-            sb.Append(Encoding.Default.GetString(anchoBytes2));
+            sb.Append(Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(anchoBytes1));
+            sb.Append(Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(anchoBytes2));
             sb.Append('\0');
             sb.Append('\0');
             int contCaracteres = 8;
@@ -1058,8 +1058,8 @@ namespace RentaRa
                 codigoH = codigoH.Insert(0, new string('0', 4 - codigoH.Length));
                 byte[] byte1 = new byte[1] { byte.Parse(codigoH[2].ToString() + codigoH[3].ToString(), System.Globalization.NumberStyles.HexNumber) };
                 byte[] byte2 = new byte[1] { byte.Parse(codigoH[0].ToString() + codigoH[1].ToString(), System.Globalization.NumberStyles.HexNumber) };
-                string strByte1 = Encoding.Default.GetString(byte1);
-                string strByte2 = Encoding.Default.GetString(byte2);
+                string strByte1 = Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(byte1);
+                string strByte2 = Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(byte2);
                 if (contPaleta == 129)
                 {
                     sb.Append(strByte1);
@@ -1421,7 +1421,7 @@ namespace RentaRa
         private string ObtenerStringUnicode(int valor, int numeroBytesResultado)
         {
             byte[] array = Encoding.Unicode.GetBytes(((char)valor).ToString());
-            string s = Encoding.Default.GetString(array);
+            string s = Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage).GetString(array);
             string relleno = String.Empty;
             for (int i = 0; i < numeroBytesResultado; i++)
             {
