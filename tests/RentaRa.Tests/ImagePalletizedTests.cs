@@ -66,6 +66,7 @@ namespace RentaRa.Tests
         {
             Png("1.png", 20, 20);
             Png("2.png", 30, 20);
+            Png("logo.png", 20, 20);
             // 127.0.0.2 at the stand-in's port: nothing listens there
             ImagePalletized.DalbebexScale[] scales = { Scale("127.0.0.1"), Scale("127.0.0.2") };
 
@@ -73,6 +74,7 @@ namespace RentaRa.Tests
 
             Assert.Contains("127.0.0.2", result);
             Assert.Single(scale.Received);
+            Assert.True(File.Exists(Moved("Image_FormatError", "logo.png")));
             foreach (string name in new[] { "1.png", "2.png" })
             {
                 Assert.True(File.Exists(Moved("Image_Processed", name)));

@@ -197,7 +197,15 @@ namespace RentaRa
             {
                 do
                 {
-                    bmpCompatible32bppArgb = ConvertirA32ARGB(bmpCompatible32bppArgb, bmpCompatible32bppArgb.Width - 1, bmpCompatible32bppArgb.Height - 1);
+                    Bitmap bmpAnterior = bmpCompatible32bppArgb;
+                    bmpCompatible32bppArgb = ConvertirA32ARGB(bmpAnterior, bmpAnterior.Width - 8, bmpAnterior.Height - 8);
+                    bmpAnterior.Dispose();
+                    if (bmpCompatible32bppArgb.Width % 8 != 0 || bmpCompatible32bppArgb.Height % 8 != 0)
+                    {
+                        bmpAnterior = bmpCompatible32bppArgb;
+                        bmpCompatible32bppArgb = CambiarTamanioBmp(bmpAnterior, new Size(bmpAnterior.Width + (8 - bmpAnterior.Width % 8) % 8, bmpAnterior.Height + (8 - bmpAnterior.Height % 8) % 8), false);
+                        bmpAnterior.Dispose();
+                    }
                 } while (bmpCompatible32bppArgb.Width * bmpCompatible32bppArgb.Height > AREA_MAXIMA_LOGO_L);
             }
             Imaging.Filters.StuckiDithering filtro = new Imaging.Filters.StuckiDithering() { VALOR = ajusteSerieL };
@@ -247,7 +255,6 @@ namespace RentaRa
                 {
                     append = true;
                 }
-                StreamWriter _archivo = new StreamWriter(pathTxResul, append, Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage));
                 if (assignPlu == 0)
                 {
                     logoString = Generate(masterAdress, type, orden, pathImage, displaySize);
@@ -257,6 +264,7 @@ namespace RentaRa
                     logoString = Generate(masterAdress, type, orden, pathImage, displaySize);
                     logoString = logoString + masterAdress.ToString("00") + "AI00" + orden.ToString("000000") + orden.ToString("000000") + noPLU;
                 }
+                StreamWriter _archivo = new StreamWriter(pathTxResul, append, Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage));
                 _archivo.Write(logoString);
                 _archivo.Close();
                 _archivo.Dispose();
@@ -357,15 +365,11 @@ namespace RentaRa
                             anchoFinal = 210;
                         }
                         imagenPalettized.ConvertToIndexedImage(anchoFinal, altoFinal);
-                        StreamWriter _archivo = new StreamWriter("C:\\temp.txt", false, Encoding.GetEncoding(Thread.CurrentThread.CurrentCulture.TextInfo.ANSICodePage));
-                        registers = imagenPalettized.GenerarTx(masterAdress, type, orden, _archivo.NewLine);
-                        _archivo.Close();
-                        _archivo.Dispose();
-                        File.Delete("C:\\temp.txt");
+                        registers = imagenPalettized.GenerarTx(masterAdress, type, orden, Environment.NewLine);
                     }
                 }
             }
-            catch { }
+            catch { throw; }
             return registers;
         }
 
@@ -613,6 +617,8 @@ namespace RentaRa
                         else
                         {
                             paletaColores.Clear(); ;
+                            bAdentro = false;
+                            bAfuera = false;
                         }
                     }
                 }
@@ -1688,7 +1694,8 @@ namespace RentaRa
                             File.Delete(imageFolder + files[k].Name);
                             continue;
                         }
-                        int nIndex = Convert.ToInt32(files[k].Name.Substring(0, nPos));
+                        int nIndex;
+                        int.TryParse(files[k].Name.Substring(0, nPos), out nIndex);
                         if (nIndex < 1)
                         {
                             fileName = imageFolder + "Image_FormatError" + Path.DirectorySeparatorChar;
@@ -1913,7 +1920,8 @@ namespace RentaRa
                             File.Delete(imageFolder + files[k].Name);
                             continue;
                         }
-                        int nIndex = Convert.ToInt32(files[k].Name.Substring(0, nPos));
+                        int nIndex;
+                        int.TryParse(files[k].Name.Substring(0, nPos), out nIndex);
                         if (nIndex < 1)
                         {
                             pathImage_ErrorCom = imageFolder + "Image_FormatError" + Path.DirectorySeparatorChar;
