@@ -56,7 +56,7 @@ namespace ts_client
 
                 if (_command.ToLower() != "GetScaleDataForView".ToLower()) SimpleLogger.Logger.Trace("response[" + response.Length + "][" + response + "]");
                 string dummyResponse = string.Empty;
-                result = _pipeClient.SendCommand("exit", out dummyResponse);
+                _pipeClient.SendCommand("exit", out dummyResponse);
                 Close();
 
                 return result;
@@ -86,7 +86,7 @@ namespace ts_client
                 if (closePipe)
                 {
                     string dummyResponse = string.Empty;
-                    result = _pipeClient.SendCommand("exit", out dummyResponse);
+                    _pipeClient.SendCommand("exit", out dummyResponse);
                     Close();
                     opened = false;
                 }
