@@ -650,7 +650,7 @@ namespace Microsoft.PointOfService.DeviceSimulators
                 if ((ret = ControladoraElementos.ts_cli.OWeight.UpdateData("GU", articulo)) != 0 )
                     throw new PosControlException(CommonData.AccesoMensajes.ObtenerTraduccion("ExceptionError") + "Tare-PLU: " + ret + " - " + ExceptionsScale.getErrorMessage(ret), ErrorCode.Extended);
             }
-            catch (PosControlException) {}
+            catch (PosControlException) { throw; }
         }
     }
     
