@@ -320,7 +320,15 @@ namespace ts_client
                     checksumFromFW = previousChecksumLR;
                 }
                 else
+                {
+                    if ((infoScale == null) || (infoScale.ScaleVersionAndChecksum == ""))
+                    {
+                        infoScale = cInfoScale.getInstance();
+                        cWeight ws = new cWeight();
+                        ws.GetScaleInfo(out infoScale);
+                    }
                     checksumFromFW = infoScale.ChecksumLastCalibration.ToString();
+                }
 
                 if ((checksumFromFW == null) || (infoCalibration[0] == null) || (!(String.Equals(checksumFromFW, infoCalibration[0], StringComparison.OrdinalIgnoreCase))))
                 {
@@ -865,6 +873,7 @@ namespace ts_client
                             lastActivities.Add(sLine);
                         }
                     }
+                    new FileInfo(ScaleConst.pathTestAjuste + fileName).IsReadOnly = false;
                     File.Delete(ScaleConst.pathTestAjuste + fileName);
                 }
 
