@@ -113,6 +113,7 @@ namespace ts_client
                 if (!this.finalizadoThread)
                 {
                     this.errorResThread = ScaleConst.FAILED;
+                    this.Disconnect();
                 }
                 stringResult = this.stringResultThread;
             }
@@ -139,12 +140,14 @@ namespace ts_client
                 {
                     string str = "Pipe Connect error[" + ExceptionsScale.getErrorMessage(0xca) + "]";
                     SimpleLogger.Logger.Error(str);
+                    this.Disconnect();
                     return 0xca;
                 }
                 catch (Exception exception)
                 {
                     string str2 = "Pipe Connect error[" + exception.Message + "]";
                     SimpleLogger.Logger.Error(str2);
+                    this.Disconnect();
                     return -1;
                 }
             }
