@@ -361,7 +361,10 @@ namespace ts_client
                         SimpleLogger.Logger.Error(str2);
                         return num;
                     }
-                    this.printerConf = (cTicketPrinterConf)_printerConf.Clone();
+                    if (this.printerConf == null)
+                    {
+                        this.printerConf = (cTicketPrinterConf)_printerConf.Clone();
+                    }
                     if (num == 0)
                     {
                         if (this.printerConf == null)
