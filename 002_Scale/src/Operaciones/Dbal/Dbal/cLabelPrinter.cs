@@ -148,6 +148,7 @@ namespace ts_client
                 if (isOptoheadCapable && valueAdvPend>0&& valueAdvPend < 400)
                 {
                     valueAdvPend = 400;
+                    _parameters = valueAdvPend.ToString();
                 }
 
                 if (isOptoheadCapable && valueAdvPend == 0 && advancing)//aqui en modo de espera Hasta que acabe de avanzar (modo BART)//esto siempre despues del primer avance.
@@ -1235,6 +1236,9 @@ namespace ts_client
                             result = 0;
                             break;
                         }
+
+                        if (printerConfEx == null)
+                            printerConfEx = new cLabelPrinterConfEx();
 
                         if (optoHeadObtained == false)
                         {
