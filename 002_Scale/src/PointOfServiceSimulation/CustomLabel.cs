@@ -190,6 +190,7 @@ namespace Microsoft.PointOfService.DeviceSimulators
                 canvas.DrawString(text, Font, foregroundBrush,
                                   ClientRectangle.X, ClientRectangle.Y);
                 flag_cadena_error = false;
+                fuente_error.Dispose();
                 return;
             }
 
@@ -227,6 +228,7 @@ namespace Microsoft.PointOfService.DeviceSimulators
                                 canvas.DrawString(cadena_mns_error, fuente_error, foregroundBrush2, ptoOrigen_error.X, ptoOrigen_error.Y, formato);
                                 flag_cadena_error = true;
                             }
+                            nuevaFuente.Dispose();
                         }
                         else
                         {
@@ -238,6 +240,7 @@ namespace Microsoft.PointOfService.DeviceSimulators
                 anchoAreaCliente = Convert.ToInt32(ClientSize.Width);
                 altoAreaCliente = Convert.ToInt32(ClientSize.Height);
             }
+            fuente_error.Dispose();
         }
 
         protected override void Dispose(bool disposing)
