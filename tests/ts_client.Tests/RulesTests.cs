@@ -15,13 +15,15 @@ namespace ts_client.Tests
         }
 
         [Fact]
-        public void NumbersRoundUpToTheirDecimalsAndFormatForTheScale()
+        public void NumbersRoundToTheirDecimalsAndFormatForTheScale()
         {
-            Assert.Equal(1.24, FormatedNumbersUtil.roundPrice(1.231));
+            Assert.Equal(1.23, FormatedNumbersUtil.roundPrice(1.231));
+            Assert.Equal(1.1, FormatedNumbersUtil.roundPrice(1.1));
             Assert.Equal(2.5, FormatedNumbersUtil.roundPrice(2.5));
-            Assert.Equal(0.501, FormatedNumbersUtil.roundWeight(0.5001));
+            Assert.Equal(0.5, FormatedNumbersUtil.roundWeight(0.5001));
             Assert.Equal("2,50", FormatedNumbersUtil.getFormatedPriceToApplication(2.5));
             Assert.Equal("0,125", FormatedNumbersUtil.getFormatedWeightToApplication(0.125));
+            Assert.Equal("1.234,50", FormatedNumbersUtil.getFormatedPrice(1234.5));
         }
 
         [Fact]

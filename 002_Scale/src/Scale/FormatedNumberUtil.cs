@@ -74,11 +74,11 @@ namespace ts_client
 				if (digitsAfterDecimal > 0)
 				{
 					auxDecimals = auxDecimals.PadLeft(digitsAfterDecimal, '0');
-					value = String.Format("{0:0" + thousandSign.ToString() + "0" + decimalSign.ToString() + auxDecimals + "}",dValue);
+					value = dValue.ToString("#,##0." + auxDecimals, System.Globalization.CultureInfo.InvariantCulture).Replace(',', '\n').Replace('.', decimalSign).Replace('\n', thousandSign);
 				}
 				else
 				{
-					value = String.Format("{0:0" + thousandSign.ToString() + "0}",dValue);
+					value = dValue.ToString("#,##0", System.Globalization.CultureInfo.InvariantCulture).Replace(',', thousandSign);
 				}
 			}
 			catch (FormatException)
@@ -92,7 +92,7 @@ namespace ts_client
 		{
 			try
 			{
-				sValue = getFormatedNumber(double.Parse(sValue), digitsAfterDecimal);
+				sValue = getFormatedNumberToApplication(double.Parse(sValue), digitsAfterDecimal);
 			}
 			catch (FormatException)
 			{
@@ -213,7 +213,8 @@ namespace ts_client
 			{
 				throw new ArgumentOutOfRangeException();
 			}
-			return Ceiling(value, places);
+			double mult = Math.Pow(10, places);
+			return Math.Round(value * mult, MidpointRounding.AwayFromZero) / mult;
 		}
 
 		public static double Ceiling (double value, int decimalPlaces)
