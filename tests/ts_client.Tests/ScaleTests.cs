@@ -63,6 +63,9 @@ namespace ts_client.Tests
             cInfoWeightNormal info = scale.Read();
             Assert.Equal(2500, info.Price);
             Assert.Equal("Apple", info.DisplayParameters["product_name"]);
+            // a weighed product with a fixed weight (g) is sold as one unit at its price for that weight
+            scale.Client.directIO(160, null, new object[] { "Pears", "25000", "W", "500", "0" });
+            Assert.Equal(1250, scale.Read().Price);
 
             cInfoSale.Product product = new cInfoSale.Product { Type = "W", Price = 2.5, DisplayMode = "GU" };
             cInfoSale.Sale sale;

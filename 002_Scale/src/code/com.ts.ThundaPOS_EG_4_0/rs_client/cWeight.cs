@@ -1376,10 +1376,12 @@ namespace ts_client
                     productName = product.Name;
                     unitPrice = product.UnitPrice;
                     productType = product.Type;
+                    productQuantity = 1;
 
                     if (string.Equals(productType, "W", StringComparison.OrdinalIgnoreCase) && product.Weight > 0)
                     {
-                        product.Type = "FW";
+                        productType = "FW";
+                        productFixedWeight = product.Weight;
                     }
                     else if (string.Equals(productType, "FW", StringComparison.OrdinalIgnoreCase))
                     {
@@ -1398,6 +1400,7 @@ namespace ts_client
                     }
                     else
                     {
+                        productTare = 0;
                         sendPluTare = false;
                     }
 
@@ -1423,7 +1426,23 @@ namespace ts_client
 
             try
             {
-                sc_updateData(parametros);
+                Dictionary<string, string> response = sc_updateData(parametros);
+                if (response != null && response.ContainsKey("result"))
+                {
+                    if (string.Equals(response["result"], DevicesCommunication.TS_FAILED, StringComparison.OrdinalIgnoreCase))
+                    {
+                        result = ScaleConst.FAILED;
+                        int errorCode;
+                        if (response.ContainsKey("error") && Int32.TryParse(response["error"], out errorCode))
+                        {
+                            result = errorCode;
+                        }
+                    }
+                }
+                else
+                {
+                    result = DevicesCommunication.FAILED;
+                }
             }
             catch (Exception ex)
             {
