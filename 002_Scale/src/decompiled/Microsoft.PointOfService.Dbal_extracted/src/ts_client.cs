@@ -355,7 +355,7 @@ namespace ts_client
 			catch (System.Exception ex)
 			{
 				SimpleLogger.Logger.Error("Error run ts_server: " + ex.Message);
-				throw ex;
+				return;
 			}
 		}
 
@@ -826,7 +826,7 @@ namespace ts_client
 							global::ts_client.Structures_Weight.cInfoWeightCalibration cInfoWeightCalibration = new global::ts_client.Structures_Weight.cInfoWeightCalibration();
 							cInfoWeightCalibration.InternalCounts = System.Convert.ToInt32(fields[0]);
 							double weightValue = double.MinValue;
-							double.TryParse(fields[1], out weightValue);
+							double.TryParse(fields[1], System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out weightValue);
 							cInfoWeightCalibration.Weight = System.Convert.ToInt32(weightValue * 1000.0);
 							cInfoWeightCalibration.ErrorsByte = System.Convert.ToInt32(fields[2]);
 							cInfoWeightCalibration.StableInd = System.Convert.ToInt32(fields[3]);
