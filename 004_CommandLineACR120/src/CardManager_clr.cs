@@ -1,5 +1,6 @@
 using Microsoft.PointOfService;
 using System;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -440,13 +441,13 @@ namespace Dallerel
             ok = true;
             if (duali.Read(LastAddRecordTimeBlockNumber, "", out LastAddRecordTimeString, out errMsg, withWarmup, ' '))
             {
-                int year = int.Parse(LastAddRecordTimeString.Substring(0, 4));
-                int month = int.Parse(LastAddRecordTimeString.Substring(4, 2));
-                int day = int.Parse(LastAddRecordTimeString.Substring(6, 2));
-                int hour = int.Parse(LastAddRecordTimeString.Substring(8, 2));
-                int min = int.Parse(LastAddRecordTimeString.Substring(10, 2));
-                int sec = int.Parse(LastAddRecordTimeString.Substring(12, 2));
-                result = new DateTime(year, month, day, hour, min, sec);
+                if (LastAddRecordTimeString == null || LastAddRecordTimeString.Length < 14 ||
+                    !DateTime.TryParseExact(LastAddRecordTimeString.Substring(0, 14), "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.None, out result))
+                {
+                    ok = false;
+                    errMsg = "Invalid last add record time on card";
+                    result = DateTime.MinValue;
+                }
             }
             else
             {

@@ -103,7 +103,8 @@ namespace CommandLineACR120.Tests
         public void ThresholdExpiresAfterTheLastAddedRecord()
         {
             var cards = Blank();
-            Assert.True(cards.WriteLastAddRecordTime(Added, out string err), err);
+            Assert.Null(cards.HasThresholdExpired(Added, TimeSpan.FromHours(1), out string err)); // no time on the card yet
+            Assert.True(cards.WriteLastAddRecordTime(Added, out err), err);
             Assert.False(cards.HasThresholdExpired(Added.AddMinutes(30), TimeSpan.FromHours(1), out err));
             Assert.True(cards.HasThresholdExpired(Added.AddHours(2), TimeSpan.FromHours(1), out err));
         }
