@@ -196,7 +196,7 @@ namespace Dallerel
                 }
             }
 
-            return readers.Length > 0 ? readers[0] : null;
+            return null;
         }
 
         private void HandleCardPresent(IntPtr context, string readerName)
