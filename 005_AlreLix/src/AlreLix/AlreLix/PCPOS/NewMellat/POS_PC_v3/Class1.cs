@@ -448,7 +448,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3 {
             }
             if (Connection.POSPC_CommunicationType.ToUpper() == ("TCP/IP").ToUpper()) {
                 try {
-                    if (trans.ProcessCode != "22" || trans.ProcessCode != "23") {
+                    if (trans.ProcessCode != "22" && trans.ProcessCode != "23") {
                         synchronousClient.StartClient(connect.POS_IP, connect.POS_PORTtcp, connect.POSPC_TCPCOMMU_SocketRecTimeout, 0);
                     }//END if (trans.ProcessCode != "22" || trans.ProcessCode != "23")
                     try {
