@@ -44,6 +44,12 @@ namespace AlreLix.Tiam.Tests
             }
 
             Assert.False((await _host.AskAsync(new { action = "tiam.sendmember", memberCode = "4040" })).GetProperty("success").GetBoolean());
+
+            // 1002 has no face file: nothing reaches a device, and the counts say so
+            Assert.Equal(0, (await _host.AskAsync(new { action = "tiam.sendmember", memberCode = "1002" })).GetProperty("data").GetProperty("SuccessfulMembers").GetInt32());
+            var all = (await _host.AskAsync(new { action = "tiam.sendallmembers" })).GetProperty("data");
+            Assert.Equal(2, all.GetProperty("RequestedMembers").GetInt32());
+            Assert.Equal(new[] { "1001" }, all.GetProperty("MemberCodes").EnumerateArray().Select(c => c.GetString()));
         }
 
         [Fact]

@@ -181,8 +181,10 @@ namespace AlreLix.Services
                 var sentCodes = new List<string>();
                 foreach (var member in eligibleMembers)
                 {
-                    await SendMemberToAllowedDevicesAsync(member);
-                    sentCodes.Add(member.memberCode);
+                    if (await SendMemberToAllowedDevicesAsync(member))
+                    {
+                        sentCodes.Add(member.memberCode);
+                    }
                 }
 
                 return OperationResult<TiamSyncResult>.CreateSuccess(new TiamSyncResult
@@ -215,12 +217,12 @@ namespace AlreLix.Services
                     return OperationResult<TiamSyncResult>.CreateFailure($"عضو با کد {memberCode} یافت نشد.");
                 }
 
-                await SendMemberToAllowedDevicesAsync(member);
+                var sent = await SendMemberToAllowedDevicesAsync(member);
                 return OperationResult<TiamSyncResult>.CreateSuccess(new TiamSyncResult
                 {
                     RequestedMembers = 1,
-                    SuccessfulMembers = 1,
-                    MemberCodes = new List<string> { memberCode }
+                    SuccessfulMembers = sent ? 1 : 0,
+                    MemberCodes = sent ? new List<string> { memberCode } : new List<string>()
                 }, "اطلاعات عضو ارسال شد.");
             }
             catch (Exception ex)
@@ -1160,18 +1162,19 @@ namespace AlreLix.Services
             return string.IsNullOrEmpty(responseText) ? null : JsonConvert.DeserializeObject<JObject>(responseText);
         }
 
-        private async Task SendMemberToAllowedDevicesAsync(MemberCoFPoPW_Samples member)
+        private async Task<bool> SendMemberToAllowedDevicesAsync(MemberCoFPoPW_Samples member)
         {
+            var sent = false;
             var devices = _accessControlDevices ?? GetDeviceList();
             if (devices == null || string.IsNullOrWhiteSpace(member.fileName) || _sdk == null)
             {
-                return;
+                return false;
             }
 
             var parts = member.fileName.Split('_');
             if (parts.Length == 0)
             {
-                return;
+                return false;
             }
 
             var sourceDeviceCode = parts[0];
@@ -1185,13 +1188,13 @@ namespace AlreLix.Services
 
             if (targetDevices.Count == 0)
             {
-                return;
+                return false;
             }
 
             var imagePath = Path.Combine(_imagesAddress, member.fileName);
             if (!File.Exists(imagePath))
             {
-                return;
+                return false;
             }
 
             foreach (var targetDevice in targetDevices)
@@ -1219,8 +1222,13 @@ namespace AlreLix.Services
                 var imageData = new byte[stream.Length];
                 await stream.ReadAsync(imageData, 0, imageData.Length);
                 var userData = new User(imageData, null, null, null, memberId, member.memberFullName, null, false, true, VerifyMode.Invalid, IdentificationType.Face);
-                await deviceSdk.SetUserInfoAsync(userData);
+                if (await deviceSdk.SetUserInfoAsync(userData))
+                {
+                    sent = true;
+                }
             }
+
+            return sent;
         }
 
         public bool Paliz_SaveFaceToDataBase(string deviceCode, string memberCode, string memberFullName, byte[] image)
