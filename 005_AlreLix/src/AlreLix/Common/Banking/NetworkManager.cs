@@ -432,6 +432,12 @@ namespace PcPosClassLibrary
             catch (Exception ex)
             {
                 Console.WriteLine(ex.ToString());
+                OnDataRecieved(new DataRecievedArgs() {
+                    recievedData = new RecievedData() {
+                        ErrorMessage = ex.Message,
+                        HasError = true
+                    }
+                });
             }
 
         }
@@ -599,7 +605,7 @@ namespace PcPosClassLibrary
             {
                 lock (PCPOS.readLock)
                 {
-                    int addToBuffCount = 20;
+                    int addToBuffCount = (readHeader && header[8] == 1) ? 128 : 20;
                     try
                     {
                         if (sp.IsOpen && sp.BytesToRead >= 16)
