@@ -522,6 +522,8 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
             Result zResult = new Result();
             string sLOG = "";
             zResult = CheckTransInfo(trans);
+            if (zResult.ReturnCode != 100)
+                return zResult;
 
             try
             {
