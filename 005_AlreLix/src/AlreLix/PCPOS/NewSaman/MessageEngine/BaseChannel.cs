@@ -56,8 +56,15 @@ namespace AlreLix.PCPOS.NewSaman.MessageEngine
                         stream.ReadExactly(length);
                         var data = new byte[(length[0] << 8) | length[1]];
                         stream.ReadExactly(data);
-                        PosMsg = packager.unpack(data);
-                        MessageReceived?.Invoke(PosMsg);
+                        try
+                        {
+                            PosMsg = packager.unpack(data);
+                            MessageReceived?.Invoke(PosMsg);
+                        }
+                        catch (Exception)
+                        {
+                            // frame could not be handled; keep reading the next one
+                        }
                     }
                 }
                 catch (Exception)
