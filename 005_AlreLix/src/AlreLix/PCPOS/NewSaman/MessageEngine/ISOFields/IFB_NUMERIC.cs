@@ -20,7 +20,7 @@ namespace AlreLix.PCPOS.NewSaman.MessageEngine.ISOFields
 
         }
 
-        public void setPad(bool pad)
+        public override void setPad(bool pad)
         {
             setInterpreter(pad ? BCDInterpreter.LEFT_PADDED : BCDInterpreter.RIGHT_PADDED);
             this.pad = pad;
