@@ -21,8 +21,8 @@ namespace AlreLix.PCPOS.Sadad.Core
             try
             {
                 string customActionData = Context.Parameters["targetdir"];
-                FileSystemAccessRule fileSystemAccessRule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.WorldSid, null),
-                                                                                        FileSystemRights.FullControl,
+                FileSystemAccessRule fileSystemAccessRule = new FileSystemAccessRule(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null),
+                                                                                        FileSystemRights.Modify,
                                                                                         AccessControlType.Allow);
                 if (!string.IsNullOrEmpty(customActionData) && Directory.Exists(customActionData))
                 {
