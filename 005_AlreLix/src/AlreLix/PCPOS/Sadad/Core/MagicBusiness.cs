@@ -22,6 +22,8 @@ namespace AlreLix.PCPOS.Sadad.Core
         private PCPOSEventArg SynchSendTransResult = new PCPOSEventArg();
         private bool Synch_DataRcv_Flag = false;
         private bool Synch_Timeout_Flag = false;
+        private readonly object ResultLock = new object();
+        private bool Result_Done = false;
 
         string Curr_TerminalNo;
         string Curr_MerchantNo;
@@ -378,9 +380,20 @@ namespace AlreLix.PCPOS.Sadad.Core
             }
         }
 
+        private bool ClaimResult()
+        {
+            lock (ResultLock)
+            {
+                if (Result_Done) return false;
+                Result_Done = true;
+                return true;
+            }
+        }
+
         private void OnTimedEvent(Object source, ElapsedEventArgs e)
         {
             aTimer.Enabled = false;
+            if (!ClaimResult()) return;
             PCPOSEventArg PCPOSRes = new PCPOSEventArg();
             PCPOSRes.PosRes = "99";
             PCPOSRes.SwitchRes = "01";
@@ -514,6 +527,7 @@ namespace AlreLix.PCPOS.Sadad.Core
         private void port_DataReceived(object sender, SerialDataReceivedEventArgs e)
         {
             PCPOSEventArg PCPOSRes = new PCPOSEventArg();
+            bool claimed = false;
             try
             {
                 if (comport.IsOpen)
@@ -528,8 +542,10 @@ namespace AlreLix.PCPOS.Sadad.Core
                     Buffer.BlockCopy(data, 0, GlobalBuff, GlobalBuffLen, data.Length);
                     GlobalBuffLen = GlobalBuffLen + data.Length;
 
-                    if (((GlobalBuff[0] == MagicConsts.SERIALPOS_SNDRCV_HEADER)) && (GlobalBuff[GlobalBuffLen - 2] == MagicConsts.SERIALPOS_SNDRCV_FOOTER))
+                    if ((GlobalBuffLen >= 2) && ((GlobalBuff[0] == MagicConsts.SERIALPOS_SNDRCV_HEADER)) && (GlobalBuff[GlobalBuffLen - 2] == MagicConsts.SERIALPOS_SNDRCV_FOOTER))
                     {
+                        claimed = ClaimResult();
+                        if (!claimed) return;
                         System.Threading.Thread.Sleep(500);
 
                         byte[] data2 = new byte[comport.BytesToRead];
@@ -676,6 +692,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             catch (Exception ex)
             {
                 Logger.Error(ex);
+                if (!claimed && !ClaimResult()) return;
 
                 PCPOSRes.PosRes = "98";
                 PCPOSRes.SwitchRes = "01";
@@ -737,28 +754,34 @@ namespace AlreLix.PCPOS.Sadad.Core
             }
             if ((TerminalNo.Length > (int)MagicConsts.PCPOS_TERMINAL_LEN))
             {
+                comport.Close();
                 return (int)MagicProcessResult.PORT_DATA_TRM_LEN;
             }
             if ((MerchantNo.Length != (int)MagicConsts.PCPOS_MERCHANT_LEN))
             {
+                comport.Close();
                 return (int)MagicProcessResult.PORT_DATA_MRC_LEN;
             }
             if ((Amount.Length > (int)MagicConsts.PCPOS_AMOUNT_LEN))
             {
+                comport.Close();
                 return (int)MagicProcessResult.PORT_DATA_AMN_LEN;
             }
             if ((TransDate.Length != (int)MagicConsts.PCPOS_DATE_LEN))
             {
+                comport.Close();
                 return (int)MagicProcessResult.PORT_DATA_DAT_LEN;
             }
             if ((TransTime.Length != (int)MagicConsts.PCPOS_TIME_LEN))
             {
+                comport.Close();
                 return (int)MagicProcessResult.PORT_DATA_TIM_LEN;
             }
             int ErrorCode = 0;
             try
             {
                 GlobalBuffLen = 0;
+                Result_Done = false;
                 for (int i = 0; i < GlobalBuff.Length - 1; i++)
                     GlobalBuff[i] = 0;
 
@@ -781,6 +804,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                                 TransactionScenario.Magic,
                                 ConfigValueName.IsMagicUsedWithWebService))
                         {
+                            comport.Close();
                             return (int)MagicProcessResult.PORT_DATA_BILLLEN;
                         }
 
