@@ -251,8 +251,8 @@ namespace AlreLix.Reports
             if (targetType.IsInstanceOfType(value))
                 return value;
 
-            // Fallback: convert everything else to string representation
-            return value.ToString();
+            // Fallback: values that cannot be stored in the typed column are left empty
+            return null;
         }
 
         /// <summary>
