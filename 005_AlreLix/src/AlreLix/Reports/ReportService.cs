@@ -64,6 +64,7 @@ namespace AlreLix.Reports
             }
 
             await _dbContext.SaveChangesAsync();
+            CompiledReports.TryRemove(entity.Id, out _);
             await EnsureCompiledReportAsync(entity);
 
             return _mapper.Map<ReportDto>(entity);
@@ -72,7 +73,7 @@ namespace AlreLix.Reports
         public async Task DeleteReportAsync(Guid id)
         {
             var entity = await _dbContext.Reports.FindAsync(id);
-            if (entity != null && entity.IsDefaultReport)
+            if (entity != null && !entity.IsDefaultReport)
             {
                 _dbContext.Reports.Remove(entity);
                 await _dbContext.SaveChangesAsync();
