@@ -107,6 +107,23 @@ namespace AlreLix.Scales.Tests
         }
 
         [Fact]
+        public async Task DalbebexReceiptIsStoredWhileAnotherConnectionStaysOpenAndSilent()
+        {
+            var scaleId = FreeScaleId();
+            await using var host = await StartWithDalbebexAsync(scaleId);
+            using var idle = new TcpClient();
+            for (var i = 0; !idle.Connected; i++)
+            {
+                try { await idle.ConnectAsync("127.0.0.1", 3000 + scaleId); }
+                catch (SocketException) when (i < 50) { await Task.Delay(100); }
+            }
+
+            await SendToDalbebexReceiverAsync(scaleId, Sale.Parse(TwoItems, 21));
+
+            AssertTwoItems((await InvoicesAsync(host, scaleId, i => i.Length == 1))[0], 21);
+        }
+
+        [Fact]
         public async Task DalbebexReceiptOfTwoItemsIsStoredWithItemCountAndTotalWeight()
         {
             var scaleId = FreeScaleId();
@@ -323,6 +340,22 @@ namespace AlreLix.Scales.Tests
             Assert.Equal(2.375m, await weight.Task.WaitAsync(TimeSpan.FromSeconds(10)));
             scale.Dispose(); // quiet before the PC closes its port
             await Task.Delay(100);
+        }
+
+        [Theory]
+        [InlineData(PosScaleType.SadrKara)]
+        [InlineData(PosScaleType.DigiM1)]
+        public async Task CounterScaleUnpluggedWhilePolledDoesNotEndTheProgram(PosScaleType model)
+        {
+            var scale = new SerialScaleStandIn(model.ToString(), 2.375m);
+            var listener = PosScaleListenerFactory.Create(new PosScaleSettings { Model = model, ComPort = scale.PortName, BaudRate = 9600 });
+            var weight = new TaskCompletionSource<decimal>();
+            listener.WeightReceived += (_, e) => { if (e.Value > 0) weight.TrySetResult(e.Value); };
+            listener.Start();
+            Assert.Equal(2.375m, await weight.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+
+            scale.Dispose(); // the pseudo-terminal closes with the PC port still open (Stop would hang in SerialPort.Close here)
+            await Task.Delay(3000); // the polls go on against the closed port: the test host must live on
         }
     }
 }

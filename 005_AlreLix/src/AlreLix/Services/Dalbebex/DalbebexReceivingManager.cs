@@ -95,7 +95,28 @@ namespace AlreLix.Services.Dalbebex
                     client = await registration.Listener.AcceptTcpClientAsync().ConfigureAwait(false);
                     var remote = client.Client?.RemoteEndPoint?.ToString() ?? "unknown";
                     _log.Info($"Accepted Dalbebex TCP client for scale {registration.Scale.ScaleId}. Remote={remote}");
-                    await HandleClientAsync(registration.Scale, client, registration.Token).ConfigureAwait(false);
+                    var accepted = client;
+                    var token = registration.Token;
+                    client = null;
+                    _ = Task.Run(async () =>
+                    {
+                        try
+                        {
+                            await HandleClientAsync(registration.Scale, accepted, token).ConfigureAwait(false);
+                        }
+                        catch (Exception handlerEx) when (!token.IsCancellationRequested)
+                        {
+                            _log.Error($"Dalbebex receive loop error on scale {registration.Scale.ScaleId}.", handlerEx);
+                        }
+                        catch
+                        {
+                            // no-op
+                        }
+                        finally
+                        {
+                            try { accepted.Dispose(); } catch { }
+                        }
+                    });
                 }
                 catch (ObjectDisposedException)
                 {
