@@ -390,6 +390,7 @@ namespace AlreLix.Services.Dalbebex
             {
                 _log.Info($"Dalbebex ItemSend started. Scales={dalbebexScales.Length}, Items={(dalbebexItems != null ? dalbebexItems.Length : 0)}, ShowWindow={showWindow}, CloseTime={closeTime}. ScalePreview={SummarizeScale(dalbebexScales)} ItemPreview={SummarizeLegacyItem(dalbebexItems)}");
                 result = Marshal.PtrToStringAnsi(ItemsSend(dalbebexScales, dalbebexScales.Length, dalbebexItems, dalbebexItems.Length, (showWindow.Equals(true) ? (Convert.ToInt32(true)) : (Convert.ToInt32(false))), closeTime));
+                message = "Finished";
                 _log.Info($"Dalbebex ItemSend finished. NativeResult='{result}', MessageState='{message}'");
             }
             catch (Exception Ex)
@@ -397,7 +398,6 @@ namespace AlreLix.Services.Dalbebex
                 _log.Error("Error while sending Dalbebex items.", Ex);
                 message = "FAIL";
             }
-            message = "Finished";
             return result;
         }
 
@@ -415,7 +415,7 @@ namespace AlreLix.Services.Dalbebex
             {
                 _log.Info($"Dalbebex ItemRegisterSend started. Scales={dalbebexScales.Length}, Registers={(myRegisters != null ? myRegisters.Length : 0)}, ShowWindow={showWindow}, CloseTime={closeTime}. ScalePreview={SummarizeScale(dalbebexScales)} RegisterPreview={SummarizeRegister(myRegisters)}");
                 result = RegistersSend(dalbebexScales, dalbebexScales.Length, myRegisters, myRegisters.Length, Convert.ToInt32(showWindow), closeTime);
-                message = result;
+                message = string.Equals(result, "OK", StringComparison.OrdinalIgnoreCase) ? "Finished" : result;
                 _log.Info($"Dalbebex ItemRegisterSend finished. NativeResult='{result}'");
             }
             catch (Exception Ex)
@@ -423,7 +423,6 @@ namespace AlreLix.Services.Dalbebex
                 _log.Error("Error while sending Dalbebex registers.", Ex);
                 message = "FAIL";
             }
-            message = "Finished";
             return result;
         }
 
@@ -441,6 +440,7 @@ namespace AlreLix.Services.Dalbebex
             {
                 _log.Info($"Dalbebex ItemSend2 started. Scales={dalbebexScales.Length}, Items={(dalbebexItems != null ? dalbebexItems.Length : 0)}, ShowWindow={showWindow}, CloseTime={closeTime}. ScalePreview={SummarizeScale(dalbebexScales)} ItemPreview={SummarizeModernItem(dalbebexItems)}");
                 result = Marshal.PtrToStringAnsi(ItemsSend2(dalbebexScales, dalbebexScales.Length, dalbebexItems, dalbebexItems.Length, (showWindow.Equals(true) ? (Convert.ToInt32(true)) : (Convert.ToInt32(false))), closeTime));
+                message = "Finished";
                 _log.Info($"Dalbebex ItemSend2 finished. NativeResult='{result}', MessageState='{message}'");
             }
             catch (Exception Ex)
@@ -448,7 +448,6 @@ namespace AlreLix.Services.Dalbebex
                 _log.Error("Error while sending Dalbebex items with ItemsSend2.", Ex);
                 message = "FAIL";
             }
-            message = "Finished";
             return result;
         }
 
