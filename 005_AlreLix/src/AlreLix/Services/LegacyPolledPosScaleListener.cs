@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.IO.Ports;
 using System.Linq;
 using System.Text.RegularExpressions;
@@ -105,6 +106,15 @@ namespace AlreLix.Services
                         WeightReceived?.Invoke(this, new PosScaleWeightEventArgs(weight, false));
                     }
                 }
+            }
+            catch (TimeoutException)
+            {
+            }
+            catch (IOException)
+            {
+            }
+            catch (InvalidOperationException)
+            {
             }
             finally
             {
