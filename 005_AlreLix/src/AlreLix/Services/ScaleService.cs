@@ -282,9 +282,9 @@ namespace AlreLix.Services
                 try
                 {
                     _log.Info($"Manual stop requested for scale #{scaleNumber}.");
-                    _legacyManager.StopAsync(scaleNumber, CancellationToken.None);
-                    _mk2Manager.StopAsync(scaleNumber, CancellationToken.None);
-                    _dalbebexReceivingManager.StopAsync(scaleNumber);
+                    _legacyManager.StopAsync(scaleNumber, CancellationToken.None).GetAwaiter().GetResult();
+                    _mk2Manager.StopAsync(scaleNumber, CancellationToken.None).GetAwaiter().GetResult();
+                    _dalbebexReceivingManager.StopAsync(scaleNumber).GetAwaiter().GetResult();
 
                     state.Status = ScaleConnectionStatus.Stopped;
                     state.StatusMessage = "ارتباط با ترازو متوقف شد.";
