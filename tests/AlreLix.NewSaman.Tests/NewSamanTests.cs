@@ -103,6 +103,9 @@ namespace AlreLix.NewSaman.Tests
         }
 
         [Fact]
+        public void A_bill_over_2147483_thousand_rials_keeps_its_amount() => Assert.Equal("3000000000", Common.GetBillAmount("300000012345"));
+
+        [Fact]
         public void Every_field_of_the_packager_survives_pack_and_unpack_and_the_MAC_is_checked()
         {
             var packager = new HypercomPackager();

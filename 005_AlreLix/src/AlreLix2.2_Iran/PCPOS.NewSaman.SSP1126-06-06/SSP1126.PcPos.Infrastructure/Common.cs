@@ -387,11 +387,11 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.Infrastructure
 
         internal static string GetBillAmount(string payId)
         {
-            if (((int.Parse(payId.Substring(0, payId.Length - 5)) * 0x3e8)).ToString() == string.Empty)
+            if (((long.Parse(payId.Substring(0, payId.Length - 5)) * 0x3e8L)).ToString() == string.Empty)
             {
                 return "0";
             }
-            return (int.Parse(payId.Substring(0, payId.Length - 5)) * 0x3e8).ToString();
+            return (long.Parse(payId.Substring(0, payId.Length - 5)) * 0x3e8L).ToString();
         }
 
         private static Dictionary<int, string> BillTypes = new Dictionary<int, string>();
