@@ -56,6 +56,9 @@ namespace AlreLix.Core.Tests
             Assert.Equal(new[] { "Cake", "Juice", "Tea" }, Items(Result(found)));
             (_, found) = await host.SendAsync(HttpMethod.Get, Holds + "GetTransactionHoldWithEntriesForEditById?id=" + first);
             Assert.Equal(JsonValueKind.Undefined, Result(found).ValueKind);
+            (status, merged) = await host.SendAsync(HttpMethod.Post, Holds + "MergeTables", new { sourceId = second, targetId = second });
+            Assert.Equal(HttpStatusCode.OK, status);
+            Assert.Equal(new[] { "Cake", "Juice", "Tea" }, Items(Result(merged))); // a hold merged with itself stays as it is
 
             (status, _) = await host.SendAsync(HttpMethod.Delete, Holds + "DeleteTransactionHold?id=" + second);
             Assert.Equal(HttpStatusCode.OK, status);

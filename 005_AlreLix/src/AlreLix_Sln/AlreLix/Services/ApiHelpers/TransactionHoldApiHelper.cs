@@ -572,13 +572,16 @@ namespace AlreLix.Services.ApiHelpers
                     throw new InvalidOperationException("TransactionHold not found");
                 }
 
-                foreach (var entry in source.Entries)
+                if (source.Id != target.Id)
                 {
-                    entry.TransactionHoldId = target.Id;
-                    target.Entries.Add(entry);
-                }
+                    foreach (var entry in source.Entries)
+                    {
+                        entry.TransactionHoldId = target.Id;
+                        target.Entries.Add(entry);
+                    }
 
-                db.TransactionHolds.Remove(source);
+                    db.TransactionHolds.Remove(source);
+                }
                 await db.SaveChangesAsync(token).ConfigureAwait(false);
                 await db.Entry(target).Collection(e => e.Entries).LoadAsync(token).ConfigureAwait(false);
 
