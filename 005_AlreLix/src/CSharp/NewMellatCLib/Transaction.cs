@@ -95,7 +95,7 @@ namespace AlreLix.PCPOS.NewMellat
 
             if (trans.BillId.Length == 18)
             {
-                trans.Amount = trans.PayId.Substring(0, trans.PayId.Length - 8);
+                trans.Amount = trans.PayId.Length > 8 ? trans.PayId.Substring(0, trans.PayId.Length - 8) : "";
             }
             else
             {
@@ -1344,13 +1344,13 @@ namespace AlreLix.PCPOS.NewMellat
                                     state = "e";
                                     foreach (char c in iranDoNotConnect)
                                     {
-                                        if (c == chrUni[pre] || chrUni[pre] == ' ')
+                                        if (pre == -1 || c == chrUni[pre] || chrUni[pre] == ' ')
                                         {
                                             state = "nce";
                                         }
 
                                     }
-                                    if (chrUni[now] == 1575 & chrUni[pre] == 1604)
+                                    if (chrUni[now] == 1575 & pre != -1 && chrUni[pre] == 1604)
                                         state = "";
                                 }
 
@@ -1934,7 +1934,7 @@ namespace AlreLix.PCPOS.NewMellat
             {
                 if (trans.BillId.Length == 18)
                 {
-                    trans.Amount = trans.PayId.Substring(0, trans.PayId.Length - 8);
+                    trans.Amount = trans.PayId.Length > 8 ? trans.PayId.Substring(0, trans.PayId.Length - 8) : "";
                 }
                 else
                 {

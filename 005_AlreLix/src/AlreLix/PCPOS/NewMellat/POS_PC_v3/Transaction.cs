@@ -22,7 +22,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
             if (trans.ProcessCode == "05")
             {
                 if (trans.BillID.Length == 18)
-                    trans.Amount = trans.PayID.Substring(0, trans.PayID.Length - 8);
+                    trans.Amount = trans.PayID.Length > 8 ? trans.PayID.Substring(0, trans.PayID.Length - 8) : "";
                 else
                     trans.Amount = trans.PayID.Substring(0, trans.PayID.Length - 5);
 

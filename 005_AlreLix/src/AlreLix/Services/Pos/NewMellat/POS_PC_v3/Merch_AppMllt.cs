@@ -989,7 +989,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
             clientinfo.ProcessCode = "05";
 
             if (clientinfo.BillID.Length == 18)
-                clientinfo.Amount = clientinfo.PayID.Substring(0, clientinfo.PayID.Length - 8);
+                clientinfo.Amount = clientinfo.PayID.Length > 8 ? clientinfo.PayID.Substring(0, clientinfo.PayID.Length - 8) : "";
             else if (clientinfo.BillID.Length <= 13)
                 clientinfo.Amount = clientinfo.PayID.Substring(0, clientinfo.PayID.Length - 5) + "000";
             else
