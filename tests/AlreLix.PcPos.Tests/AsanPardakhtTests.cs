@@ -90,5 +90,16 @@ namespace AlreLix.PcPos.Tests
             Assert.StartsWith("فرمت پاسخ دریافتی از پوز معتبر نیست", message);
             Assert.True(handler.Done.Task.IsFaulted);
         }
+
+        [Fact]
+        public void Refused_bill_payment_after_a_payment_gives_its_own_error()
+        {
+            using var terminal = new AsanPardakhtTerminal();
+            var pos = new PCPos();
+            pos.InitLAN("127.0.0.1", terminal.Port);
+            Assert.Equal(0, pos.DoSyncPayment("5000", string.Empty, "123", DateTime.Now).ErrorCode);
+            Assert.Equal(-1, Assert.Single(pos.DoSyncBillPayment("1;2", "3", DateTime.Now)).ErrorCode); // unequal ids
+            pos.Stop();
+        }
     }
 }

@@ -104,7 +104,10 @@ namespace AlreLix.PCPOS.AsanPardakht
         {
             int expectedResponseCount = 1;
             string pcposAppId = "";
-            _transactionResults.Clear();
+            if (!IsExecutionInProgress)
+            {
+                _transactionResults.Clear();
+            }
             ThreadStart currntExection = () =>
             {
                 if (IsExecutionInProgress)
@@ -130,7 +133,10 @@ namespace AlreLix.PCPOS.AsanPardakht
         public void DoASyncPayment(string PaymentAmount, string Tashim, string InvoiceNumber, string pcposAppId, DateTime Date, ITransactionDoneHandler handler)
         {
             int expectedResponseCount = 1;
-            _transactionResults.Clear();
+            if (!IsExecutionInProgress)
+            {
+                _transactionResults.Clear();
+            }
             ThreadStart currntExection = () =>
             {
                 if (IsExecutionInProgress)
@@ -178,6 +184,10 @@ namespace AlreLix.PCPOS.AsanPardakht
         public void DoASyncBillPayment(string PaymentIds, string BillIds, DateTime Date, ITransactionDoneHandler handler)
         {
             int expectedResponseCount = 1;
+            if (!IsExecutionInProgress)
+            {
+                _transactionResults.Clear();
+            }
 
             ThreadStart currntExection = () =>
             {
@@ -215,7 +225,10 @@ namespace AlreLix.PCPOS.AsanPardakht
         public void DoASyncInquiry(ITransactionDoneHandler handler)
         {
             int expectedResponseCount = 1;
-            _transactionResults.Clear();
+            if (!IsExecutionInProgress)
+            {
+                _transactionResults.Clear();
+            }
             ThreadStart currntExection = () =>
             {
                 if (IsExecutionInProgress)
@@ -240,7 +253,10 @@ namespace AlreLix.PCPOS.AsanPardakht
         public void DoASyncPaymentWithInquiry(int inquiryCode, string PaymentAmount, string Tashim, string InvoiceNumber, DateTime Date, ITransactionDoneHandler handler)
         {
             int expectedResponseCount = 1;
-            _transactionResults.Clear();
+            if (!IsExecutionInProgress)
+            {
+                _transactionResults.Clear();
+            }
             ThreadStart currntExection = () =>
             {
                 if (IsExecutionInProgress)
