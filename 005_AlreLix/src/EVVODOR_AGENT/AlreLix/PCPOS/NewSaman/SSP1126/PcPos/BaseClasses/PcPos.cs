@@ -259,7 +259,7 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
             t0.set(new ISOField(46, "100"));
             t0.set(new ISOField(49, Common.SSPCurrency));
             t0.set(new ISOField(60, mciNumber));
-            t0.set(new ISOField(61, mciBillType.ToString()));
+            t0.set(new ISOField(61, ((int)mciBillType).ToString()));
 
             t0.setPackager(Pack);
             var y0 = ISOUtil.CalculateMAC(Common.SSPkey, t0.mac_pack());
