@@ -116,12 +116,24 @@ namespace EvvoDorService
             private readonly CancellationTokenSource _cts = new CancellationTokenSource();
             private Task _run;
 
-            protected override void OnStart(string[] args) => _run = RunAsync(_cts.Token);
+            protected override void OnStart(string[] args)
+            {
+                _run = RunAsync(_cts.Token);
+                _run.ContinueWith(t =>
+                {
+                    _log.Error("EvvoDorService failed.", t.Exception);
+                    if (!_cts.IsCancellationRequested)
+                    {
+                        ExitCode = 1;
+                        Stop();
+                    }
+                }, TaskContinuationOptions.OnlyOnFaulted);
+            }
 
             protected override void OnStop()
             {
                 _cts.Cancel();
-                _run?.Wait(TimeSpan.FromSeconds(10));
+                _run?.ContinueWith(_ => { }).Wait(TimeSpan.FromSeconds(10));
             }
         }
     }
