@@ -1009,7 +1009,7 @@ namespace AlreLix.PCPOS.NewMellat
                                     iValue = Convert.ToUInt16(lengthBCD[i]);
                                     strValue += iValue.ToString();
                                 }
-                                if (UInt16.Parse(inTransPCode) != UInt16.Parse(strValue))
+                                if (UInt16.TryParse(inTransPCode, out UInt16 inPCodeValue) && inPCodeValue != UInt16.Parse(strValue))
                                 {
                                     retVal.ReturnCode = (int)Result.ReturnCodes.ErrPcInvalidRecProcessCode;
                                     return retVal;

@@ -177,7 +177,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
                             }
 
 
-                            if (ushort.Parse(inTransPCode) == ushort.Parse("21") || ushort.Parse(inTransPCode) == ushort.Parse(PCode))
+                            if (!ushort.TryParse(inTransPCode, out ushort inPCodeValue) || inPCodeValue == ushort.Parse("21") || inPCodeValue == ushort.Parse(PCode))
                             {
 
                             }

@@ -681,7 +681,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
                                         T_ValueS += Convert.ToUInt16(T_Value[w]);
                                     }
 
-                                    if (ushort.Parse(inTransPCode) != ushort.Parse(T_ValueS))
+                                    if (ushort.TryParse(inTransPCode, out ushort inPCodeValue) && inPCodeValue != ushort.Parse(T_ValueS))
                                     {
                                         result.ReturnCode = (int)Result.return_codes.ERR_POS_INVALID_DATA_IN_ERROR_BULLETIN;
                                         return result;
