@@ -100,11 +100,11 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
 						count++;
 					}
 
-					if (trans.ProcessCode == "01" || trans.ProcessCode == "18" || trans.ProcessCode == "21" || trans.ProcessCode == "02" || trans.ProcessCode == "05" || trans.ProcessCode == "16" || trans.ProcessCode == "04")
+					if (trans.ProcessCode == "01" || trans.ProcessCode == "18" || trans.ProcessCode == "21" || trans.ProcessCode == "02" || trans.ProcessCode == "05" || trans.ProcessCode == "16" || trans.ProcessCode == "04" || trans.ProcessCode == "06")
 					{
 
 						//RequestID
-						if (trans.RequestID.Length != 0)
+						if (trans.ProcessCode != "06" && trans.RequestID.Length != 0)
 						{
 							bytes = Encoding.ASCII.GetBytes(trans.RequestID);
 

@@ -89,10 +89,10 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
                     dump_debug_string += " " + TransArr[TransNdx];
                     TransNdx++;
                 }
-                if (trans.ProcessCode == "01" || trans.ProcessCode == "18" || trans.ProcessCode == "02" || trans.ProcessCode == "05" || trans.ProcessCode == "16" || trans.ProcessCode == "04")
+                if (trans.ProcessCode == "01" || trans.ProcessCode == "18" || trans.ProcessCode == "02" || trans.ProcessCode == "05" || trans.ProcessCode == "16" || trans.ProcessCode == "04" || trans.ProcessCode == "06")
                 {
                     //شماره درخواست
-                    if (trans.RequestID.Length > 0)
+                    if (trans.ProcessCode != "06" && trans.RequestID.Length > 0)
                     {
                         ByteArr = System.Text.Encoding.ASCII.GetBytes(trans.RequestID);
                         TransArr[TransNdx] = (byte)POSPC_TLV.POSPC_REQID;
