@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Threading.Tasks;
 using PcPosClassLibrary;
 using StandIns.Banks;
@@ -61,6 +62,27 @@ namespace AlreLix.PcPos.Tests
             var data = await Sale(terminal, 5000);
             Assert.True(data.HasError);
             Assert.Equal(132, data.ErrorCode);
+        }
+
+        [Fact]
+        public void Split_with_a_skipped_account_keeps_each_accounts_private_amount()
+        {
+            using var pos = new PasargadPos(1, "127.0.0.1");
+            object[] args = { "111 0 0,222 1000 50,333 0 50", 10000L, "" };
+            Assert.True((bool)typeof(PasargadPos).GetMethod("IsValidAccString", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(pos, args));
+            Assert.Equal("222 5500 0,333 4500 0", args[2]);
+        }
+
+        [Fact]
+        public async Task Sync_cancel_after_a_sale_does_not_answer_with_that_sale()
+        {
+            using var terminal = new PasargadTerminal();
+            var sale = new TaskCompletionSource<RecievedData>(TaskCreationOptions.RunContinuationsAsynchronously);
+            using var pos = new PasargadPos(terminal.Port, "127.0.0.1") { ReceiveTimeOut = 1000 };
+            pos.DataRecieved += (_, e) => sale.TrySetResult(e.recievedData);
+            Assert.True(pos.Sale(1000));
+            Assert.Equal("00", (await sale.Task.WaitAsync(TimeSpan.FromSeconds(30))).TransactionStatus);
+            Assert.Throws<POSNotFoundException>(() => pos.SynccancelTrans());
         }
     }
 }

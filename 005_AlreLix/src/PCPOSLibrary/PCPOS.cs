@@ -335,15 +335,20 @@ public WriteLog logger;
 
         public RecievedData SynccancelTrans()
         {
+            networkManagerData = null;
             cancelTrans();
+            NM1.DataRecieved -= new DataRecievedEventHandler(NetworkManager_DataReceived);
+            addDelegate();
             WaitForResponse();
             return networkManagerData.recievedData;
         }
 
         public RecievedData SyncFinish()
         {
+            networkManagerData = null;
             Finish();
-            
+            NM1.DataRecieved -= new DataRecievedEventHandler(NetworkManager_DataReceived);
+            addDelegate();
             WaitForResponse();
             return networkManagerData.recievedData;
         }
@@ -558,7 +563,7 @@ public WriteLog logger;
             try
             {
                 var resp = GetAck(timeout);
-                return resp.HasError;
+                return !resp.HasError;
             }
             catch (POSNotFoundException)
             {
@@ -917,7 +922,7 @@ public WriteLog logger;
                 {
                     string[] accTemp = accArr[i].Split(' ');
                     currentPercent = Convert.ToDouble(accTemp[2]);
-                    amount = (Convert.ToInt64((currentPrice * currentPercent) / 100)) + privateAmountArr[i];
+                    amount = (Convert.ToInt64((currentPrice * currentPercent) / 100)) + Convert.ToInt64(accTemp[1]);
                     if (i != 0 && hasValidStr)
                         accGeneratedStr = accGeneratedStr + ",";
                     accGeneratedStr = accGeneratedStr + accTemp[0] + " " + amount.ToString() + " 0";
