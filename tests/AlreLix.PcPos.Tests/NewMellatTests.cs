@@ -64,5 +64,13 @@ namespace AlreLix.PcPos.Tests
             var r = await Purchase(terminal.Port, 5000, CancellationToken.None, TimeSpan.FromMilliseconds(500));
             Assert.Equal(170, r.ReturnCode);
         }
+
+        [Fact]
+        public void Merchant_message_keeps_its_last_character()
+        {
+            var transaction = new AlreLix.PCPOS.NewMellat.POS_PC_v3.Transaction(new AlreLix.PCPOS.NewMellat.POS_PC_v3.Transaction.Connection());
+            var convert = transaction.GetType().GetMethod("ConvertUniToIransystem", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            Assert.Equal("\\x54\\x6F\\x74\\x61\\x6C\\x20\\x85", convert.Invoke(transaction, new object[] { "Total 5" }));
+        }
     }
 }

@@ -59,7 +59,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
                             case "\\x38": s = "\\x88"; break;
                             case "\\x39": s = "\\x89"; break;
                         }
-                        int ind = Array.IndexOf(ch, c);
+                        int ind = i;
                         if (s == "\\x0D" || s == "\\x0A" || s == "\\x2D" || s == "\\x2E" || s == "\\x20" || s == "\\x3D" || s == "\\x2B" || s == "\\x2A" || s == "\\x2F" || s == "\\x25")
                         {
                             try
@@ -94,6 +94,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
                             }
                             catch (Exception)
                             {
+                                eres = eres + s;
                             }
                         }
                         else
@@ -125,6 +126,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
                             }
                             catch (Exception)
                             {
+                                eres = eres + s;
                             }
                         }
                     }
