@@ -61,6 +61,20 @@ namespace AlreLix.Sadad.Tests
         }
 
         [Fact]
+        public async Task SecondAsyncSaleStartedAtOnceIsRefusedAsBusy()
+        {
+            using var device = new SadadTerminal();
+            using var pcPos = Connect(device, "125000");
+            var results = new System.Collections.Concurrent.ConcurrentQueue<PosResult>();
+            var two = new TaskCompletionSource<bool>();
+            pcPos.OnSaleResult += (_, e) => { results.Enqueue(e); if (results.Count == 2) two.TrySetResult(true); };
+            pcPos.AsyncSaleTransaction();
+            pcPos.AsyncSaleTransaction();
+            await two.Task.WaitAsync(TimeSpan.FromSeconds(20));
+            Assert.Equal(new[] { 4, 6 }, results.Select(r => r.PcPosStatusCode).OrderBy(c => c));
+        }
+
+        [Fact]
         public void FrameCarriesLengthVersionTypeAndLrc()
         {
             var message = new TransactionMessage();

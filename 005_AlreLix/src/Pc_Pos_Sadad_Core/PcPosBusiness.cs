@@ -1774,6 +1774,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(transaction);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -1873,6 +1874,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(transaction);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -1973,6 +1975,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(transaction);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -2069,6 +2072,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(transaction);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -2229,7 +2233,20 @@ namespace AlreLix.PCPOS.Sadad.Core
                        {
                            _isWaitingForCardInfo = false;
                            _isWaitingForTransaction = true;
-                           AutoCardInfoSignal.WaitOne(timeOut);
+                           try
+                           {
+                               AutoCardInfoSignal.WaitOne(timeOut);
+                           }
+                           catch (ObjectDisposedException)
+                           {
+                               break;
+                           }
+
+                           if (AutoCardInfoSignal.SafeWaitHandle.IsClosed)
+                           {
+                               break;
+                           }
+
                            _isWaitingForCardInfo = true;
                            _isWaitingForTransaction = false;
                        }
@@ -2351,6 +2368,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                     this.activity.Push(cardInfo);
                     if (asyncType == PcPosOperationMode.Async)
                     {
+                        this.ChangeProgressState(true);
                         new Action<string>(s =>
                         {
                             this.ChangeProgressState(true);
@@ -2456,6 +2474,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(foodBasket);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -2542,6 +2561,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(foodBasket);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -2631,6 +2651,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(transaction);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -2740,6 +2761,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(transaction);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -2869,6 +2891,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(transaction);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -2982,6 +3005,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(transaction);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -3079,6 +3103,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -3154,6 +3179,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -3240,6 +3266,7 @@ namespace AlreLix.PCPOS.Sadad.Core
             this.activity.Push(search);
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -3308,6 +3335,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
@@ -3382,6 +3410,7 @@ namespace AlreLix.PCPOS.Sadad.Core
 
             if (asyncType == PcPosOperationMode.Async)
             {
+                this.ChangeProgressState(true);
                 new Action<string>(s =>
                 {
                     this.ChangeProgressState(true);
