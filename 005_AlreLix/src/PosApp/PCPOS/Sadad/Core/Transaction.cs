@@ -287,7 +287,7 @@ namespace AlreLix.PCPOS.Sadad.Core
                 string innerValue = "";
                 foreach (var item in AdvertisementData)
                 {
-                    innerValue += string.Format("{0}{1}{2}{3}", item.Key.Length, item.Key, item.Value.ToString(), item.Value);
+                    innerValue += string.Format("{0}{1}{2}{3}", item.Key.Length, item.Key, item.Value.Length, item.Value);
                 }
                 AdvertisementText = AdvertisementData.Count.ToString() + innerValue;
             }
