@@ -140,7 +140,7 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
             msgRequest.set(new ISOField(46, "100"));
             msgRequest.set(new ISOField(49, Common.SSPCurrency));
             msgRequest.set(new ISOField(60, phoneNumber));
-            msgRequest.set(new ISOField(61, billType.ToString()));
+            msgRequest.set(new ISOField(61, ((int)billType).ToString()));
             msgRequest.setPackager(Pack);
             byte[] macBytes = ISOUtil.CalculateMAC(Common.SSPkey, msgRequest.mac_pack());
             msgRequest.set(new ISOBinaryField(64, macBytes));
@@ -417,6 +417,10 @@ namespace AlreLix.PCPOS.NewSaman.SSP1126.PcPos.BaseClasses
                 }
                 catch (Exception exp)
                 {
+                    if (this.SSPPosResult == null)
+                    {
+                        this.SSPPosResult = new PosResult();
+                    }
                     this.SSPPosResult.ResponseDescription = exp.Message;
                     return SSPPosResult;
                 }
