@@ -34,7 +34,7 @@ namespace AlreLix.Services
         private HttpListener _listener;
         private Task _listenerTask;
         private TransactionHoldApiHelper _transactionHoldApiHelper;
-        private readonly AgentSettings _settings;
+        private AgentSettings _settings;
 
         public ApiService(Func<AgentDbContext> dbContextFactory, ISettingsService settingsService, IWebSocketServer webSocketServer = null)
         {
@@ -68,6 +68,7 @@ namespace AlreLix.Services
             try
             {
                 StopListenerInternal();
+                _settings = settings;
 
                 var bindIp = string.IsNullOrWhiteSpace(settings.WebSocketIp) || settings.WebSocketIp == "0.0.0.0" ? "*" : settings.WebSocketIp;
                 var listener = new HttpListener();
