@@ -78,7 +78,13 @@ namespace AlreLix.Services
                 Timestamp = DateTimeOffset.Now.ToString("O", CultureInfo.InvariantCulture)
             };
 
-            await _wsServer.SendToClientAsync(payload, _token);
+            try
+            {
+                await _wsServer.SendToClientAsync(payload, _token);
+            }
+            catch
+            {
+            }
         }
 
         private async void OnNumberChanged(int lineNumber, string number, string status)
@@ -96,23 +102,29 @@ namespace AlreLix.Services
                 Timestamp = timestamp
             };
 
-            await _wsServer.SendToClientAsync(payload, _token);
-
-            if (string.IsNullOrWhiteSpace(normalizedNumber))
+            try
             {
-                return;
+                await _wsServer.SendToClientAsync(payload, _token);
+
+                if (string.IsNullOrWhiteSpace(normalizedNumber))
+                {
+                    return;
+                }
+
+                var incomingPayload = new
+                {
+                    Type = "callerIdIncoming",
+                    LineNumber = lineNumber,
+                    Number = normalizedNumber,
+                    Status = normalizedStatus,
+                    Timestamp = timestamp
+                };
+
+                await _wsServer.SendToClientAsync(incomingPayload, _token);
             }
-
-            var incomingPayload = new
+            catch
             {
-                Type = "callerIdIncoming",
-                LineNumber = lineNumber,
-                Number = normalizedNumber,
-                Status = normalizedStatus,
-                Timestamp = timestamp
-            };
-
-            await _wsServer.SendToClientAsync(incomingPayload, _token);
+            }
         }
     }
 }
