@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.IO;
 using System.IO.Ports;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -78,6 +79,15 @@ namespace AlreLix.Services
                     if (decimal.TryParse(cleaned.Replace(',', '.'), NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var raw))
                         EmitWeight(raw / 1000m);
                 }
+            }
+            catch (TimeoutException)
+            {
+            }
+            catch (IOException)
+            {
+            }
+            catch (InvalidOperationException)
+            {
             }
             finally
             {
@@ -188,8 +198,13 @@ namespace AlreLix.Services
                         return;
 
                     var weight = ZeqbHelper.GetWeight();
+                    if (weight == -1 || weight == -2)
+                        return;
                     WeightReceived?.Invoke(this, new PosScaleWeightEventArgs(weight, false));
                 }
+            }
+            catch (InvalidOperationException)
+            {
             }
             finally
             {
