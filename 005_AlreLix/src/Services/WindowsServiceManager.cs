@@ -329,7 +329,7 @@ namespace AlreLix.Services
                     Message = "سرویس با موفقیت شروع شد."
                 };
             }
-            catch (InvalidOperationException)
+            catch (InvalidOperationException) when (!GetStatus(serviceName).IsInstalled)
             {
                 return new ServiceOperationResult
                 {
@@ -377,7 +377,7 @@ namespace AlreLix.Services
                     Message = "سرویس با موفقیت متوقف شد."
                 };
             }
-            catch (InvalidOperationException)
+            catch (InvalidOperationException) when (!GetStatus(serviceName).IsInstalled)
             {
                 return new ServiceOperationResult
                 {
