@@ -98,12 +98,14 @@ namespace AlreLix.PCPOS.AsanPardakht.CommandExecutor
                             {
                                 var cnt = this.ExpectedResponseCount;
                                 var res = result.Clone();
+                                var finish = cnt == 1 || PosRequsetToFinishExecution(res);
+                                if (finish) this.ExpectedResponseCount = 1;
 
                                 new Thread(() =>
                                 {
                                     handler.OnTransactionDone(res);
 
-                                    if (cnt == 1 || PosRequsetToFinishExecution(res))
+                                    if (finish)
                                     {
                                         OnFinish("پایان عملیات");
                                     }
