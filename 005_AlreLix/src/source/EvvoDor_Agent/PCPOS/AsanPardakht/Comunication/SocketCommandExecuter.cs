@@ -242,12 +242,17 @@ namespace AlreLix.PCPOS.AsanPardakht.CommandExecutor
                             {
                                 var cnt = this.ExpectedResponseCount;
                                 var res = result.Clone();
+                                if (PosRequsetToFinishExecution(res))
+                                {
+                                    ExpectedResponseCount = 1;
+                                    cnt = 1;
+                                }
 
                                 new Thread(() =>
                                 {
                                     handler.OnTransactionDone(res);
 
-                                    if (cnt == 1 || PosRequsetToFinishExecution(res))
+                                    if (cnt == 1)
                                     {
                                         OnFinish("پایان عملیات");
 
