@@ -95,7 +95,7 @@ namespace AlreLix.PCPOS.NewMellat
 
             if (trans.BillId.Length == 18)
             {
-                trans.Amount = trans.PayId.Substring(0, trans.PayId.Length - 8);
+                trans.Amount = trans.PayId.Length > 8 ? trans.PayId.Substring(0, trans.PayId.Length - 8) : "";
             }
             else
             {
@@ -1009,7 +1009,7 @@ namespace AlreLix.PCPOS.NewMellat
                                     iValue = Convert.ToUInt16(lengthBCD[i]);
                                     strValue += iValue.ToString();
                                 }
-                                if (UInt16.Parse(inTransPCode) != UInt16.Parse(strValue))
+                                if (UInt16.TryParse(inTransPCode, out UInt16 inPCodeValue) && inPCodeValue != UInt16.Parse(strValue))
                                 {
                                     retVal.ReturnCode = (int)Result.ReturnCodes.ErrPcInvalidRecProcessCode;
                                     return retVal;
@@ -1344,13 +1344,13 @@ namespace AlreLix.PCPOS.NewMellat
                                     state = "e";
                                     foreach (char c in iranDoNotConnect)
                                     {
-                                        if (c == chrUni[pre] || chrUni[pre] == ' ')
+                                        if (pre == -1 || c == chrUni[pre] || chrUni[pre] == ' ')
                                         {
                                             state = "nce";
                                         }
 
                                     }
-                                    if (chrUni[now] == 1575 & chrUni[pre] == 1604)
+                                    if (chrUni[now] == 1575 & pre != -1 && chrUni[pre] == 1604)
                                         state = "";
                                 }
 
@@ -1934,7 +1934,7 @@ namespace AlreLix.PCPOS.NewMellat
             {
                 if (trans.BillId.Length == 18)
                 {
-                    trans.Amount = trans.PayId.Substring(0, trans.PayId.Length - 8);
+                    trans.Amount = trans.PayId.Length > 8 ? trans.PayId.Substring(0, trans.PayId.Length - 8) : "";
                 }
                 else
                 {

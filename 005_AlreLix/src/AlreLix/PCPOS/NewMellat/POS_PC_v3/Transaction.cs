@@ -22,7 +22,7 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
             if (trans.ProcessCode == "05")
             {
                 if (trans.BillID.Length == 18)
-                    trans.Amount = trans.PayID.Substring(0, trans.PayID.Length - 8);
+                    trans.Amount = trans.PayID.Length > 8 ? trans.PayID.Substring(0, trans.PayID.Length - 8) : "";
                 else
                     trans.Amount = trans.PayID.Substring(0, trans.PayID.Length - 5);
 
@@ -522,6 +522,8 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
             Result zResult = new Result();
             string sLOG = "";
             zResult = CheckTransInfo(trans);
+            if (zResult.ReturnCode != 100)
+                return zResult;
 
             try
             {
