@@ -1,21 +1,14 @@
-using System.Net.Sockets;
 using System.Text;
+using System.Net.Sockets; 
 
-namespace AlreLix.PCPOS.NewMellat
+namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
 {
-    public class StateObject
+   public class StateObject
     {
-        public Socket WorkSocket;
+        public Socket workSocket = null;
         public const int BufferSize = 256;
-
-        public byte[] Buffer;
-
-        public StringBuilder Sb;
-
-        public StateObject()
-        {
-            Buffer = new byte[256];
-            Sb = new StringBuilder();
-        }
+        public byte[] buffer = new byte[BufferSize];
+        public StringBuilder sb = new StringBuilder();
     }
+
 }
