@@ -91,6 +91,20 @@ namespace AlreLix.App.Tests
             Assert.Equal("09121234567", push.GetProperty("Number").GetString());
         }
 
+        [Fact]
+        public async Task WithAnApiKeySetOnlyAPageThatGivesItIsConnected()
+        {
+            var settings = new AgentSettings { WebSocketIp = "127.0.0.1", WebSocketPort = LoopbackPort.Free(), ApiBearerKey = "shop-key" };
+            await new WebSocketServer(null, null, null, null, null).StartAsync(settings, _cts.Token);
+            var address = $"ws://127.0.0.1:{settings.WebSocketPort}/";
+
+            using var stranger = new ClientWebSocket();
+            await Assert.ThrowsAsync<WebSocketException>(() => stranger.ConnectAsync(new Uri(address), Timeout()));
+            using var page = new ClientWebSocket();
+            await page.ConnectAsync(new Uri(address + "?access_token=shop-key"), Timeout());
+            Assert.Equal(WebSocketState.Open, page.State);
+        }
+
         private async Task<JsonElement> AskAsync(object request)
         {
             var bytes = JsonSerializer.SerializeToUtf8Bytes(request);

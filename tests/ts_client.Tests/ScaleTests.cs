@@ -161,4 +161,18 @@ namespace ts_client.Tests
             Assert.Equal(0, scale.Client.OWeight.ExitAdjustment(false));
         }
     }
+
+    public class BoardServerGoneTests
+    {
+        [Fact]
+        public void PaperCutAndPaperCheckWithNoAnswerFail()
+        {
+            using (var scale = new ScaleFixture())
+            {
+                scale.Client.Close(false);
+                ScaleFixture.WaitBoardServerGone();
+                Assert.Equal(-1, scale.Client.OLabelPrinter.cutPaper());
+            }
+        }
+    }
 }

@@ -1477,6 +1477,8 @@ namespace ts_client
                         SimpleLogger.Logger.Error("cutPaperLP response error[" + ret["error"] + "][" + ExceptionsScale.getErrorMessage(ret["error"]) + "]");
                     }
                 }
+                else
+                    error = DevicesCommunication.FAILED;
                 return error;
             }
             catch (Exception e)

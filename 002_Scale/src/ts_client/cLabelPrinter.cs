@@ -1186,7 +1186,7 @@ namespace ts_client
                     
                     }
                     else
-                        return result;
+                        return DevicesCommunication.FAILED;
                 
                     return result;
             }
@@ -1338,7 +1338,7 @@ namespace ts_client
 
                 }
                 else
-                    return result;
+                    return DevicesCommunication.FAILED;
 
                
             }

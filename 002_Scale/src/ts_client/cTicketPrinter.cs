@@ -636,7 +636,7 @@ namespace ts_client
                     }
                     return num;
                 }
-                return num;
+                return DevicesCommunication.FAILED;
             }
             catch (Exception exception)
             {

@@ -392,7 +392,7 @@ namespace AlreLix.Services
             return response.OutputStream.WriteAsync(bytes, 0, bytes.Length);
         }
 
-        private static bool IsAuthorized(HttpListenerRequest request, string bearerKey)
+        internal static bool IsAuthorized(HttpListenerRequest request, string bearerKey)
         {
             var header = request.Headers["Authorization"];
             if (string.IsNullOrWhiteSpace(header))

@@ -82,7 +82,13 @@ namespace AlreLix.Services
                     continue;
                 }
 
-                if (context.Request.IsWebSocketRequest)
+                if (!string.IsNullOrWhiteSpace(settings.ApiBearerKey) && !string.Equals(context.Request.QueryString["access_token"], settings.ApiBearerKey, StringComparison.Ordinal)
+                    && !ApiService.IsAuthorized(context.Request, settings.ApiBearerKey))
+                {
+                    context.Response.StatusCode = 401;
+                    context.Response.Close();
+                }
+                else if (context.Request.IsWebSocketRequest)
                     _ = Task.Run(() => AcceptClientAsync(context, settings, token));
                 else
                 {
