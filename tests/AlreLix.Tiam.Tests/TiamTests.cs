@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
+using AlreLix.Services;
 using Xunit;
 
 namespace AlreLix.Tiam.Tests
@@ -42,6 +43,10 @@ namespace AlreLix.Tiam.Tests
                 Assert.Equal("Sara Ahmadi", (string)user["Name"]);
                 Assert.Equal(TiamHost.Face, Convert.FromBase64String((string)user["Face"]));
             }
+
+            // a face taken from a device is saved to the others; a device that is not connected saves nothing
+            Assert.True(new TiamService().Paliz_SaveFace("TIAM-1", "1001", "Sara Ahmadi"));
+            Assert.False(new TiamService().Paliz_SaveFace("TIAM-9", "1001", "Sara Ahmadi"));
 
             Assert.False((await _host.AskAsync(new { action = "tiam.sendmember", memberCode = "4040" })).GetProperty("success").GetBoolean());
 

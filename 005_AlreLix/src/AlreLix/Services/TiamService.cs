@@ -1323,7 +1323,7 @@ namespace AlreLix.Services
             }
         }
 
-        public async void Paliz_SaveFaceToDevices(string deviceCode, string memberCode, string memberFullName)
+        public async Task<bool> Paliz_SaveFaceToDevices(string deviceCode, string memberCode, string memberFullName)
         {
             UpdateBasePath();
             try
@@ -1331,19 +1331,19 @@ namespace AlreLix.Services
                 var deviceSdk = _sdk?[deviceCode];
                 if (deviceSdk == null)
                 {
-                    return;
+                    return false;
                 }
 
                 var user = deviceSdk.GetRemoteUser(Convert.ToInt64(memberCode), IdentificationType.Face, false, memberFullName);
                 if (user == null)
                 {
-                    return;
+                    return false;
                 }
 
                 _accessControlDevices = GetDeviceList();
                 if (_accessControlDevices == null)
                 {
-                    return;
+                    return false;
                 }
 
                 var sourceDevice = _accessControlDevices.Find(d => d.deviceCode == deviceCode);
@@ -1370,10 +1370,12 @@ namespace AlreLix.Services
                 {
                     Paliz_SaveFaceToDataBase(deviceCode, memberCode, memberFullName, user.Face);
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 LogException(nameof(Paliz_SaveFaceToDevices), ex);
+                return false;
             }
         }
 
@@ -1382,8 +1384,7 @@ namespace AlreLix.Services
             UpdateBasePath();
             try
             {
-                Paliz_SaveFaceToDevices(deviceCode, memberCode, memberFullName);
-                return true;
+                return Task.Run(() => Paliz_SaveFaceToDevices(deviceCode, memberCode, memberFullName)).GetAwaiter().GetResult();
             }
             catch (Exception ex)
             {
