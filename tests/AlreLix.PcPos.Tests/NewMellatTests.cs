@@ -50,6 +50,14 @@ namespace AlreLix.PcPos.Tests
         }
 
         [Fact]
+        public async Task Answer_delivered_in_pieces_is_read_whole()
+        {
+            using var terminal = new NewMellatTerminal { InPieces = true };
+            var r = await Purchase(terminal.Port, 5000, CancellationToken.None);
+            Assert.Equal(100, r.ReturnCode);
+        }
+
+        [Fact]
         public async Task Answer_with_a_bad_crc_is_refused()
         {
             using var terminal = new NewMellatTerminal { LineNoise = true };

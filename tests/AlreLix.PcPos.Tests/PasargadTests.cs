@@ -56,6 +56,15 @@ namespace AlreLix.PcPos.Tests
         }
 
         [Fact]
+        public async Task Answer_delivered_in_pieces_is_read_whole()
+        {
+            using var terminal = new PasargadTerminal { InPieces = true };
+            var data = await Sale(terminal, 5000);
+            Assert.False(data.HasError, data.ErrorMessage);
+            Assert.Equal("00", data.TransactionStatus);
+        }
+
+        [Fact]
         public async Task Answer_with_a_bad_digest_is_refused()
         {
             using var terminal = new PasargadTerminal { LineNoise = true };

@@ -512,7 +512,17 @@ namespace PcPosClassLibrary
                     // bytesReadCount is the number of bytes actually read.
                     if (bytesReadCount > 0)
                     {
-                        state.sb.Append(System.Text.Encoding.ASCII.GetString(state.buffer, 0, bytesReadCount));
+                        state.sb.Append(System.Text.Encoding.ASCII.GetString(state.buffer, state.sb.Length, bytesReadCount));
+
+                        // A packet is the 16-byte header, the body (its length in the first 4 bytes) and 20 bytes more (128 with
+                        // the data flag in byte 8): the rest of a packet that TCP delivers in pieces is read before it is parsed
+                        if (state.sb.Length < 16 || state.sb.Length < 16 + (state.buffer[0] << 24 | state.buffer[1] << 16 | state.buffer[2] << 8 | state.buffer[3]) + (state.buffer[8] == 1 ? 128 : 20))
+                        {
+                            timeoutflag = 0;
+                            lanReceiveTimer = new Timer(new TimerCallback(OnReceiveTimeout), null, receiveTimeout * 1000, -1);
+                            state.workSocket.BeginReceive(state.buffer, state.sb.Length, StateObject.BufferSize - state.sb.Length, SocketFlags.None, new AsyncCallback(ReceiveCallback), state);
+                            return;
+                        }
 
                         RecievedData rcvData = new RecievedData();
 

@@ -32,6 +32,8 @@ namespace StandIns.Banks
         public TimeSpan Delay { get; set; }
         /// <summary>Flips one bit in the middle of every answer, as line noise would: the client's check must catch it.</summary>
         public bool LineNoise { get; set; }
+        /// <summary>Sends every answer in two pieces a moment apart (the first shorter than a header), as TCP may deliver it.</summary>
+        public bool InPieces { get; set; }
         public string TerminalId { get; set; } = "61005423";
         public string MerchantId { get; set; } = "000000141256789";
 
@@ -51,11 +53,17 @@ namespace StandIns.Banks
         protected string ResponseCode(string approved, string declined, string cancelled) =>
             Action == CustomerAction.Approve ? approved : Action == CustomerAction.Decline ? declined : cancelled;
 
-        protected Task WriteAsync(Stream stream, byte[] answer)
+        protected async Task WriteAsync(Stream stream, byte[] answer)
         {
             if (LineNoise)
                 answer[answer.Length / 2] ^= 1;
-            return stream.WriteAsync(answer, 0, answer.Length);
+            int first = InPieces ? 10 : answer.Length;
+            await stream.WriteAsync(answer, 0, first);
+            if (first < answer.Length)
+            {
+                await Task.Delay(200);
+                await stream.WriteAsync(answer, first, answer.Length - first);
+            }
         }
 
         protected async Task ListenAgainAsync()

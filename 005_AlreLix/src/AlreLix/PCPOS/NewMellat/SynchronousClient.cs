@@ -23,7 +23,7 @@ namespace AlreLix.PCPOS.NewMellat
 
         public static int GetClient(byte[] buffer)
         {
-            return _sender.Receive(buffer);
+            return POS_PC_v3.synchronousClient.ReceiveFrame(_sender, buffer);
         }
 
         public static void SendClient(byte[] buffer)

@@ -34,7 +34,21 @@ namespace AlreLix.PCPOS.NewMellat.POS_PC_v3
 
         public static int GetClient(byte[] buffer)
         {
-           return  sender.Receive(buffer);
+           return  ReceiveFrame(sender, buffer);
+        }
+
+        // the frame starts with its whole length in 4 ASCII digits: the rest of a frame that TCP delivers in pieces is read too
+        internal static int ReceiveFrame(Socket socket, byte[] buffer)
+        {
+            int received = socket.Receive(buffer);
+            while (received > 0 && received < buffer.Length && (received < 4 || int.TryParse(System.Text.Encoding.ASCII.GetString(buffer, 0, 4), out int length) && received < length))
+            {
+                int more = socket.Receive(buffer, received, buffer.Length - received, SocketFlags.None);
+                if (more == 0)
+                    break;
+                received += more;
+            }
+            return received;
         }
 
         public static int ShutDown()
