@@ -165,7 +165,7 @@ namespace ts_client.Tests
     public class BoardServerGoneTests
     {
         [Fact]
-        public void PaperCutAndPaperCheckWithNoAnswerFail()
+        public void PaperCutWithNoAnswerFails()
         {
             using (var scale = new ScaleFixture())
             {
